@@ -1,0 +1,56 @@
+using System;
+using System.Net.Http;
+using System.Threading;
+using System.Threading.Tasks;
+
+namespace Belritra;
+
+/// <summary>HTTP with a per-request deadline.</summary>
+public static class Http
+{
+    /// <summary>
+    /// One shared client for every request; it can be replaced.
+    /// </summary>
+    public static HttpClient Client { get; set; } = new();
+    public static string UserAgent => "Belritra-Windows/" + Updates.Current;
+
+    /// <summary>Every request the app makes carries the same User-Agent — the worker logs it, and tells the
+    /// server a report is from the Windows app by it.</summary>
+    public static async Task<HttpResponseMessage> Send(HttpRequestMessage req, double seconds = 30, CancellationToken token = default)
+    {
+        // Linked, so either the caller's token or the deadline stops the send.
+        using var cts = CancellationTokenSource.CreateLinkedTokenSource(token);
+        try
+        {
+            cts.CancelAfter(TimeSpan.FromSeconds(seconds));
+            req.Headers.UserAgent.TryParseAdd(UserAgent);
+            // Returns once headers arrive; the body is read later, outside this deadline.
+            return await Client.SendAsync(req, HttpCompletionOption.ResponseHeadersRead, cts.Token).ConfigureAwait(false);
+        }
+        catch (OperationCanceledException) when (!token.IsCancellationRequested)
+        {
+            throw new NetError(NetError.Kind.TimedOut, "timed out after " + seconds + " s");
+        }
+        catch (Exception e) when (NetError.From(e) is { } ne) { throw ne; }
+    }
+
+    public static async Task<(int Status, string Body, HttpResponseMessage Resp)> Fetch(HttpRequestMessage req, double seconds = 30, CancellationToken token = default)
+    {
+        using var cts = CancellationTokenSource.CreateLinkedTokenSource(token);
+        // This deadline spans send and body together. Example: 10 s with headers at 8 s leaves 2 s
+        // for the body.
+        cts.CancelAfter(TimeSpan.FromSeconds(seconds));
+        var resp = await Send(req, seconds, cts.Token).ConfigureAwait(false);
+        try
+        {
+            var body = await resp.Content.ReadAsStringAsync(cts.Token).ConfigureAwait(false);
+            // The response goes back to the caller, who then owns and disposes it.
+            return ((int)resp.StatusCode, body, resp);
+        }
+        catch (OperationCanceledException) when (!token.IsCancellationRequested)
+        {
+            throw new NetError(NetError.Kind.TimedOut, "timed out reading the reply");
+        }
+        catch (Exception e) when (NetError.From(e) is { } ne) { throw ne; }
+    }
+}
