@@ -14,6 +14,3 @@ public sealed class Line(DateTime time, string speaker, string text)
     // Mutable: hints are filled in after the line is made.
     public List<Hint> Hints { get; set; } = [];
 }
-
-/// <summary>One vocabulary find; Term is the source-language word as spoken.</summary>
-public sealed record Hint(string Term, string Translation);

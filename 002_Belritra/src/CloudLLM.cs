@@ -354,6 +354,40 @@ public static class CloudLLM
 
     const string EmptyAnswer = "empty answer";
 
+    /// <summary>Streams like <see cref="Stream"/>, over the selected model and then its fallbacks:
+    /// models cooling down are skipped, and one that fails before any text arrived is cooled down
+    /// and the next one tried. Returns the model that answered.</summary>
+    public static async Task<string> StreamResilient(AIProvider p, string model, List<APIKey> keys,
+        string system, string prompt, Action<string> onText,
+        IReadOnlyList<byte[]> images = null, string purpose = null,
+        Action<string> onKeySwitch = null, CancellationToken token = default)
+    {
+        var candidates = new[] { model }.Concat(FallbackModels(p, model))
+            .Where(m => !CoolingDown.TryGetValue(m, out var until) || until <= DateTime.UtcNow).ToList();
+        // With every model paused, the selected one is asked anyway rather than none at all.
+        if (candidates.Count == 0) candidates.Add(model);
+        Exception last = null;
+        foreach (var m in candidates)
+        {
+            var started = false;
+            try
+            {
+                await StreamOverBlips(p, m, keys, system, prompt, images, purpose, onKeySwitch, t => { started = true; onText(t); }, token);
+                return m;
+            }
+            // Key problems would fail the same way on every model, and text already on screen
+            // can't be restarted under another model's name.
+            catch (HTTPError e) when (!started && !token.IsCancellationRequested && !e.IsKeyProblem
+                && (e.Body == EmptyAnswer || e.Code is 404 or 429 || e.IsServerTrouble))
+            {
+                CoolDown(m, e);
+                ErrorLog.Record($"AI {AIProviders.KeyID(p)}: {m} · {e.Description} — cooling down");
+                last = e;
+            }
+        }
+        throw last;
+    }
+
     static async Task StreamOverBlips(AIProvider p, string model, List<APIKey> keys, string system, string prompt,
         IReadOnlyList<byte[]> images, string purpose, Action<string> onKeySwitch, Action<string> onText, CancellationToken token)
     {

@@ -184,9 +184,9 @@ public static class Converter {
             token.ThrowIfCancellationRequested();
             var text = Layout.Markdown(doc[i]);
             // Under 20 characters of extracted text counts as a scanned page, which is rendered at
-            // 2400 dpi and OCRed. If rendering gives null, the extracted text is kept. The lambda
+            // 2400 px on its long side and OCRed. If rendering gives null, the extracted text is kept. The lambda
             // captures i, but it is awaited before the loop advances i.
-            if (text.Length < 20 && await Task.Run(() => P.RenderPdfPage(path, i, dpi: 2400), token) is { } page)
+            if (text.Length < 20 && await Task.Run(() => P.RenderPdfPage(path, i, longSide: 2400), token) is { } page)
                 text = Layout.Markdown(P.Ocr(page));
             pages.Add(text);
             // This reports pages done out of total, e.g. (3, 10) after the third page.

@@ -257,7 +257,7 @@ public sealed partial class DeepgramChannel : ISpeechChannel
                 // fallback to another key.
                 if (code == 400)
                 {
-                    var afterToggle = ProAccount.IsPro && ServerRegions.Selected is not ServerRegion.Global and not ServerRegion.Auto;
+                    var afterToggle = ProAccount.IsPro && ServerRegions.Selected is not ServerRegion.America and not ServerRegion.Auto;
                     throw new StreamFailure(4,
                         new Problem("Voice2text can’t work with this language here — pick another language" + (afterToggle ? " or Server" : "") + " in Settings",
                             Problem.ActionKind.Settings, "V05"), null);
@@ -328,6 +328,46 @@ public sealed partial class DeepgramChannel : ISpeechChannel
             return;
         }
         _ = Task.Run(Reconnect);
+    }
+
+    /// <summary>Back on the same key after a drop, with a growing pause between tries, until connected or stopped; the backlog kept meanwhile goes out first.</summary>
+    private async Task Reconnect()
+    {
+        // One loop at a time: a drop and a refused language switch can both ask for one.
+        if (Interlocked.Exchange(ref reconnecting, 1) == 1) return;
+        try
+        {
+            var side = Speaker == "Them" ? "their side" : "your side";
+            for (var pause = 1; !stopped; pause = Math.Min(pause * 2, 30))
+            {
+                OnStatus?.Invoke("Reconnecting (" + side + ")…");
+                var wait = pause;
+                try
+                {
+                    await Connect(keyIndex);
+                    if (stopped) { lock (gate) { task?.Cancel(); task = null; } return; }
+                    ErrorLog.Record($"stream {Speaker} · reconnected");
+                    OnStatus?.Invoke("● Listening · " + side + " reconnected");
+                    return;
+                }
+                catch (StreamFailure fail) when (fail.Kind == 4)
+                {
+                    GiveUp(fail.Problem);
+                    return;
+                }
+                catch (StreamFailure fail) when (fail.Kind == 5)
+                {
+                    wait = fail.RetryAfter ?? pause;
+                    OnStatus?.Invoke(fail.Problem.Message);
+                }
+                catch (Exception e)
+                {
+                    ErrorLog.Record($"stream {Speaker} · reconnect failed · {e.GetType().Name} · next try in {pause} s");
+                }
+                await Task.Delay(TimeSpan.FromSeconds(wait));
+            }
+        }
+        finally { reconnecting = 0; }
     }
 
     /// <summary>Reconnecting on a code that will hit the same wall again only loops, so only the user’s next Start may retry.</summary>

@@ -1,5 +1,6 @@
 using System.Text;
 using System.Text.RegularExpressions;
+using static Belritra.Documents;
 
 namespace Belritra;
 

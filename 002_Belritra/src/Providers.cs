@@ -9,9 +9,6 @@ using System.Threading.Channels;
 
 namespace Belritra;
 
-/// The AI providers that can generate answers — Belritra Pro first.
-public enum AIProvider { Belritra, Anthropic, Gemini, OpenAI, OpenRouter, Groq }
-
 public static class AIProviders
 {
 	/// <summary>
@@ -99,9 +96,6 @@ public sealed record APIKey(string Label, string Key)
 	/// "••••ab12" — shown instead of the raw key.
 	public string Masked => "••••" + (Key.Length <= 4 ? Key : Key[^4..]);
 }
-
-/// The built-in brief templates.
-public enum BriefTemplate { Sales, Saas, RealEstateIntro, RealEstate, Interview, Custom }
 
 public static class BriefTemplates
 {
