@@ -134,9 +134,9 @@ public sealed partial class DeepgramChannel : ISpeechChannel
         if (ViaPro && CallID.Length > 0) { pairs.Add(("call", CallID)); pairs.Add(("side", Speaker == "Them" ? "them" : "you")); }
         foreach (var term in vocabulary.Take(60)) pairs.Add(("keyterm", term)); //Deepgram's documented per-request limit
         var query = string.Join("&", pairs.Select(i => Uri.EscapeDataString(i.Item1) + "=" + Uri.EscapeDataString(i.Item2)));
-        return new Uri((ViaPro
+        return Http.Server(new Uri((ViaPro
             ? "wss://belritra.ai/api/app/listen"
-            : "wss://" + DirectHost + "/v1/listen") + "?" + query);
+            : "wss://" + DirectHost + "/v1/listen") + "?" + query));
     }
 
     /// <summary>The host for direct Deepgram streams: the key's home region is the regional host, Global the old one. Dedicated keys always run global.</summary>

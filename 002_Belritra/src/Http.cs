@@ -24,6 +24,7 @@ public static class Http
         {
             cts.CancelAfter(TimeSpan.FromSeconds(seconds));
             req.Headers.UserAgent.TryParseAdd(UserAgent);
+            req.RequestUri = Server(req.RequestUri!);
             // Returns once headers arrive; the body is read later, outside this deadline.
             return await Client.SendAsync(req, HttpCompletionOption.ResponseHeadersRead, cts.Token).ConfigureAwait(false);
         }
@@ -32,6 +33,17 @@ public static class Http
             throw new NetError(NetError.Kind.TimedOut, "timed out after " + seconds + " s");
         }
         catch (Exception e) when (NetError.From(e) is { } ne) { throw ne; }
+    }
+
+    /// <summary>BELRITRA_SERVER, when set (e.g. http://127.0.0.1:5080), takes every request instead of the
+    /// host its URL names — the stand-ins in stubs/. Path and query stay; a WebSocket URL keeps its
+    /// secure or plain kind from the server's scheme. Unset, the URL is returned as it is.</summary>
+    public static Uri Server(Uri url)
+    {
+        if (Environment.GetEnvironmentVariable("BELRITRA_SERVER") is not { Length: > 0 } server) return url;
+        var to = new UriBuilder(new Uri(new Uri(server), url.PathAndQuery));
+        if (url.Scheme is "ws" or "wss") to.Scheme = to.Scheme == "https" ? "wss" : "ws";
+        return to.Uri;
     }
 
     public static async Task<(int Status, string Body, HttpResponseMessage Resp)> Fetch(HttpRequestMessage req, double seconds = 30, CancellationToken token = default)
