@@ -186,17 +186,17 @@ sealed class AppController
             catch (Exception error)
             {
                 MainThread.Post(() => Show((object)error as Problem
-                    ?? new Problem("Couldn’t sign in — try again", Problem.ActionKind.ManageKeys)));
+                    ?? new Problem("Couldn’t sign in — try again", Problem.ActionKind.SignIn)));
                 return;
             }
             MainThread.Post(() =>
             {
                 if (me == null)
                 {
-                    Show(new Problem("Couldn’t sign in — try again", Problem.ActionKind.ManageKeys));
+                    Show(new Problem("Couldn’t sign in — try again", Problem.ActionKind.SignIn));
                     return;
                 }
-                if (me.Pro) { VoiceProviders.Selected = VoiceProvider.BelritraPro; AIProviders.Selected = AIProvider.BelritraPro; }
+                if (me.Pro) { VoiceProviders.Selected = VoiceProvider.Belritra; AIProviders.Selected = AIProvider.Belritra; }
                 RefreshAccountUI();
                 LoadModels();
                 LoadLanguages();
@@ -220,7 +220,7 @@ sealed class AppController
             await ProAccount.SignOut();
             MainThread.Post(() =>
             {
-                if (AIProviders.Selected == AIProvider.BelritraPro) AIProviders.Selected = AIProvider.Anthropic;
+                if (AIProviders.Selected == AIProvider.Belritra) AIProviders.Selected = AIProvider.Anthropic;
                 RefreshAccountUI();
                 LoadModels();
                 LoadLanguages();
@@ -248,8 +248,8 @@ sealed class AppController
 
         window.AccountButton.Content = ProAccount.SignedIn ? "Sign out" : "Sign in…";
 
-        ApplyLock(window.VoicePopup, Array.IndexOf(VoiceProviders.All, VoiceProvider.BelritraPro));
-        ApplyLock(window.AiPopup, Array.IndexOf(AIProviders.All, AIProvider.BelritraPro));
+        ApplyLock(window.VoicePopup, Array.IndexOf(VoiceProviders.All, VoiceProvider.Belritra));
+        ApplyLock(window.AiPopup, Array.IndexOf(AIProviders.All, AIProvider.Belritra));
         window.VoicePopup.Select(Array.IndexOf(VoiceProviders.All, VoiceProviders.Selected));
         RefreshKeyButtons();
         window.HistoryBox.IsEnabled = pro;
@@ -264,7 +264,7 @@ sealed class AppController
         TaskbarIcons.Apply(window.Panel);
         window.HistoryBox.Content = pro ? "Save calls to my Belritra account"
             : "Save calls to my Belritra account (Pro)";
-        if (assistant.Provider == AIProvider.BelritraPro && !pro) AIProviders.Selected = AIProvider.Anthropic;
+        if (assistant.Provider == AIProvider.Belritra && !pro) AIProviders.Selected = AIProvider.Anthropic;
         window.AiPopup.Select(Array.IndexOf(AIProviders.All, assistant.Provider));
         if (kbFolders.Count > 0) ReloadKBs(Path.GetFileName(activeKB), LanguageNoticeDue);
         ReloadBriefs();
@@ -314,7 +314,7 @@ sealed class AppController
                 };
                 request.Headers.TryAddWithoutValidation("Authorization", "Bearer " + token);
                 int status;
-                try { (status, _) = await Http.Fetch(request); } catch { status = 0; }
+                try { (status, _, _) = await Http.Fetch(request); } catch { status = 0; }
                 if (status == 200)
                 {
                     MainThread.Post(() =>
@@ -400,7 +400,7 @@ sealed class AppController
                     string? saved = Defaults.GetString("aiModel." + AIProviders.KeyID(provider));
                     // Pro's default moved to Claude: a saved Gemini preview or -mini choice is
                     // dropped once, so the preferred model is picked instead.
-                    if (provider == AIProvider.BelritraPro
+                    if (provider == AIProvider.Belritra
                         && (saved == "gemini-3-flash-preview" || (saved ?? "").EndsWith("-mini"))
                         && !Defaults.GetBool("proDefaultClaude")
                         && models.Any(m => m.StartsWith("claude-")))
@@ -446,7 +446,7 @@ sealed class AppController
         if (!ProAccount.IsPro)
         {
             window.AnswerTitle = "Screenshot";
-            window.ShowProblem(new Problem("Screenshots are part of Belritra Pro", Problem.ActionKind.OpenAccount), true);
+            window.ShowProblem(new Problem("Screenshots are part of Belritra Pro", Problem.ActionKind.Upgrade), true);
             return;
         }
         if (assistant.Readiness is { } missing) { Show(missing); return; }
@@ -1076,7 +1076,7 @@ sealed class AppController
     private void LoadLanguages()
     {
         window.LanguagePopup.Clear();
-        window.LanguagePopup.AddRange(SpeechLanguage.All.Select(l => l.Name));
+        window.LanguagePopup.AddRange(SpeechLanguage.All.Select(l => l.Title));
         string saved = SpeechLanguage.Selected;
         int lang = Array.FindIndex(SpeechLanguage.All, l => l.Code == saved);
         if (lang >= 0) window.LanguagePopup.Select(lang);
@@ -1085,7 +1085,7 @@ sealed class AppController
         if (LanguageNoticeDue)
             window.SetStatus("Language: " + SpeechLanguage.NativeName(saved) + " · change in Settings",
                 "Belritra took the language of your calls from Windows. If people speak another language in your calls, pick it in Settings → Language.");
-        else if (VoiceProviders.Selected == VoiceProvider.BelritraPro)
+        else if (VoiceProviders.Selected == VoiceProvider.Belritra)
             window.SetStatus("Voice2text: Belritra Pro · no keys needed");
         else
         {
@@ -1139,7 +1139,7 @@ sealed class AppController
         if (channels.Count == 0) return;
         string callID = currentCallID;
         string code = SpeechLanguage.Selected;
-        string name = SpeechLanguage.All.FirstOrDefault(l => l.Code == code).Name ?? code;
+        string name = SpeechLanguage.All.FirstOrDefault(l => l.Code == code).Title ?? code;
         window.SetStatus("● Listening · switching to " + name + "…");
         echoFilter.Reset();
         _ = Task.Run(async () =>
@@ -1195,7 +1195,7 @@ sealed class AppController
         ErrorLog.Action("Voice2text → " + VoiceProviders.Selected.ToString());
         LoadLanguages();
         RefreshKeyButtons();
-        if (!Running && window.ProblemCode is { } c && c.StartsWith(VoiceProviders.Selected == VoiceProvider.BelritraPro ? "V" : "P")
+        if (!Running && window.ProblemCode is { } c && c.StartsWith(VoiceProviders.Selected == VoiceProvider.Belritra ? "V" : "P")
             && c != "P13") window.ShowAnswer("Voice2text: " + VoiceProviders.Raw(VoiceProviders.Selected) + ". Press Start when your call begins.");
     }
 
@@ -1208,13 +1208,13 @@ sealed class AppController
             string? exe = Defaults.GetString("sourceApp");
             string name = audioApps.FirstOrDefault(a => a.Exe == exe)?.Name ?? "The selected app";
             return new Problem(name + " isn’t running — open your call first, or choose “All audio”",
-                Problem.ActionKind.OpenSettings, "A04");
+                Problem.ActionKind.Settings, "A04");
         }
         if (error is SystemAudioCapture.Failure { Step: "Capturing one app needs Windows 11" })
             return new Problem("Capturing one app needs Windows 11 — choose “All audio” in Settings → Their audio",
-                Problem.ActionKind.OpenSettings, "A04");
+                Problem.ActionKind.Settings, "A04");
         return new Problem("Can’t hear the other side — check the sound output in Windows Settings → System → Sound",
-            Problem.ActionKind.OpenSoundSettings, "A03");
+            Problem.ActionKind.AudioSettings, "A03");
     }
 
     private string CurrentMicRoute()
@@ -1372,7 +1372,7 @@ sealed class AppController
         {
             window.SetCollapsed(false);
             window.AnswerTitle = "Translate";
-            window.ShowProblem(new Problem("Translate is part of Belritra Pro", Problem.ActionKind.OpenAccount), true);
+            window.ShowProblem(new Problem("Translate is part of Belritra Pro", Problem.ActionKind.Upgrade), true);
         };
         window.OnTalkRatioChanged = () => window.Render(transcript.Lines, transcript.Partial);
         window.OnRenameSpeaker = s => { ErrorLog.Action("Rename speaker"); RenameSpeaker(s); };
@@ -1614,7 +1614,7 @@ sealed class AppController
             {
                 var youChannel = new DeepgramChannel("You", transcript, deepgramKeys, dgLanguage, vocabulary)
                 {
-                    ViaPro = voice == VoiceProvider.BelritraPro,
+                    ViaPro = voice == VoiceProvider.Belritra,
                     CallID = callID,
                     OnStatus = msg => MainThread.Post(() => window.SetStatus(msg)),
                     OnProblem = problem => MainThread.Post(() => { if (Running && currentCallID == callID) Show(problem); }),
@@ -1628,7 +1628,7 @@ sealed class AppController
             }
             them = new DeepgramChannel("Them", transcript, deepgramKeys, dgLanguage, vocabulary)
             {
-                ViaPro = voice == VoiceProvider.BelritraPro,
+                ViaPro = voice == VoiceProvider.Belritra,
                 CallID = callID,
                 OnStatus = msg => MainThread.Post(() => window.SetStatus(msg)),
                 OnProblem = problem => MainThread.Post(() => { if (Running && currentCallID == callID) Show(problem); }),
@@ -1670,9 +1670,9 @@ sealed class AppController
             mic.OnConfigurationChange = () => routeWatcher.Schedule();
             try { mic.Start(you, Defaults.GetString("micUID")); }
             catch (UnauthorizedAccessException)
-            { problems.Add(new Problem("Microphone is blocked — allow desktop apps to use it in Settings → Privacy & security → Microphone", Problem.ActionKind.OpenMicrophoneSettings, "A01")); }
+            { problems.Add(new Problem("Microphone is blocked — allow desktop apps to use it in Settings → Privacy & security → Microphone", Problem.ActionKind.MicPrivacy, "A01")); }
             catch (Exception error)
-            { ErrorLog.Record("mic start: " + error.Message); problems.Add(new Problem("Your microphone didn’t start — pick another in Settings", Problem.ActionKind.OpenSettings, "A02")); }
+            { ErrorLog.Record("mic start: " + error.Message); problems.Add(new Problem("Your microphone didn’t start — pick another in Settings", Problem.ActionKind.Settings, "A02")); }
         }
         system.OnFormatChange = () => routeWatcher.Schedule();
         bool systemStarted = false;
@@ -1707,7 +1707,7 @@ sealed class AppController
             + $" · sound: {(speakersNow ? "speakers" : "headphones")} ({SoundModes.Raw(SoundModes.Selected).ToLowerInvariant()})");
         if (systemStarted) silenceTimer = Every(5, CheckThemSilence);
         string termInfo = vocabulary.Count == 0 ? "" : $" · {vocabulary.Count} terms";
-        string via = voice == VoiceProvider.BelritraPro ? "Belritra Pro"
+        string via = voice == VoiceProvider.Belritra ? "Belritra Pro"
             : "Deepgram" + (them.SwitchNote.Length == 0 ? " · key “" + them.ActiveKeyLabel + "”" : " · " + them.SwitchNote);
         if (!withMic) via += " · them only";
         else if (speakersNow) via += " · speakers: echo filter on";
@@ -1752,8 +1752,8 @@ sealed class AppController
     /// before the cap stops answers mid-call.</summary>
     private void CheckProUsage(bool refresh = false)
     {
-        if (!ProAccount.IsPro || (VoiceProviders.Selected != VoiceProvider.BelritraPro
-            && assistant.Provider != AIProvider.BelritraPro) || usageWarned) return;
+        if (!ProAccount.IsPro || (VoiceProviders.Selected != VoiceProvider.Belritra
+            && assistant.Provider != AIProvider.Belritra) || usageWarned) return;
         _ = Task.Run(async () =>
         {
             if (refresh)
@@ -1771,7 +1771,7 @@ sealed class AppController
                 usageWarned = true;
                 ErrorLog.Record($"pro usage · {(int)(used * 100)}% of this month's hours");
                 Show(new Problem($"Belritra Pro: {ProAccount.Usage} used ({(int)(used * 100)}%) — upgrade your plan so transcription and answers don’t stop mid-call",
-                    Problem.ActionKind.OpenAccount, "P13"));
+                    Problem.ActionKind.Upgrade, "P13"));
             });
         });
     }
@@ -1872,7 +1872,7 @@ sealed class AppController
     {
         var provider = assistant.Provider;
         ErrorLog.Action("AI keys · " + AIProviders.KeyID(provider));
-        if (provider == AIProvider.BelritraPro)
+        if (provider == AIProvider.Belritra)
         {
             window.ShowAnswer("Belritra Pro needs no keys — it uses your account (Settings → Account).");
             return;
@@ -1892,10 +1892,10 @@ sealed class AppController
     {
         var v = VoiceProviders.Selected;
         var a = assistant.Provider;
-        window.SetKeyCounts(v == VoiceProvider.BelritraPro ? null : KeyStore.Load(VoiceProviders.KeyID(v)).Count,
-                            a == AIProvider.BelritraPro ? null : KeyStore.Load(AIProviders.KeyID(a)).Count);
-        window.SetSettingsRow("Voice2text", ProAccount.IsPro && v == VoiceProvider.BelritraPro);
-        window.SetSettingsRow("AI for answers", ProAccount.IsPro && a == AIProvider.BelritraPro);
+        window.SetKeyCounts(v == VoiceProvider.Belritra ? null : KeyStore.Load(VoiceProviders.KeyID(v)).Count,
+                            a == AIProvider.Belritra ? null : KeyStore.Load(AIProviders.KeyID(a)).Count);
+        window.SetSettingsRow("Voice2text", ProAccount.IsPro && v == VoiceProvider.Belritra);
+        window.SetSettingsRow("AI for answers", ProAccount.IsPro && a == AIProvider.Belritra);
     }
 
     /// <summary>Refresh the key buttons however the key manager is left.</summary>
@@ -2048,12 +2048,12 @@ sealed class AppController
     {
         switch (action)
         {
-            case ShortcutAction.FastAnswer: ErrorLog.Action("Fast answer", keys); AnswerNow(fast: true); break;
-            case ShortcutAction.AIAnswer: case ShortcutAction.AnswerWithoutSaving:
+            case ShortcutAction.Fast: ErrorLog.Action("Fast answer", keys); AnswerNow(fast: true); break;
+            case ShortcutAction.AI: case ShortcutAction.AIAlt:
                 ErrorLog.Action("AI answer", keys); AnswerNow(fast: false); break;
-            case ShortcutAction.ScreenshotAnswer: ErrorLog.Action("Screenshot answer", keys); AnswerScreen(); break;
-            case ShortcutAction.Suggestions: window.ToggleHints(keys); break;
-            case ShortcutAction.UnderCamera: ErrorLog.Action("Under camera", keys); window.SnapUnderCamera(); break;
+            case ShortcutAction.Screen: ErrorLog.Action("Screenshot answer", keys); AnswerScreen(); break;
+            case ShortcutAction.Translate: window.ToggleHints(keys); break;
+            case ShortcutAction.Camera: ErrorLog.Action("Under camera", keys); window.SnapUnderCamera(); break;
         }
     }
 
@@ -2065,7 +2065,7 @@ sealed class AppController
             .Where(shortcutProblems.ContainsKey).Select(a => ShortcutActions.Current(a)?.Display + " (" + shortcutProblems[a] + ")")));
         string detail = (taken.Count == 1 ? taken[0] + " is" : string.Join(", ", taken) + " are")
             + " already used by another app, so Belritra may not get them. Choose other keys in Settings → Shortcuts.";
-        if (assistant.Readiness == null) window.ShowProblem(new Problem(detail, Problem.ActionKind.OpenShortcutSettings, ""), true);
+        if (assistant.Readiness == null) window.ShowProblem(new Problem(detail, Problem.ActionKind.Shortcuts, ""), true);
         else if (!LanguageNoticeDue) window.SetStatus("⚠ " + string.Join(", ", taken) + " already in use — Settings → Shortcuts");
     }
 
@@ -2137,7 +2137,7 @@ sealed class AppController
             window.Panel.Dispatcher.BeginInvoke(() => { ReloadBriefs(); NewBrief(); });
             return;
         }
-        Briefs.SelectedID = window.BriefPopup.SelectedTag as string ?? window.BriefPopup.SelectedTitle ?? BriefTemplates.Raw(BriefTemplate.General);
+        Briefs.SelectedID = window.BriefPopup.SelectedTag as string ?? window.BriefPopup.SelectedTitle ?? BriefTemplates.Raw(BriefTemplate.Sales);
         UpdateBriefControls();
         // An empty Custom brief brings the Edit window up on its own.
         if (Briefs.SelectedID == BriefTemplates.Raw(BriefTemplate.Custom) && BriefTemplates.Text(BriefTemplate.Custom).Length == 0)
