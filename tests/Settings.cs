@@ -70,8 +70,12 @@ public class SettingsTests : CoreTest
     }
 
     [Fact]
-    public void CallLanguageComesFromWindowsOnce()
+    public void AFreshInstallOffersTheTrialAndTakesTheCallLanguageFromWindowsOnce()
     {
+        Assert.True(ProAccount.NeedsTrial);
+        KeyStore.Save([new APIKey("Main", "key")], "groq");
+        Assert.False(ProAccount.NeedsTrial);
+
         var system = Platform.PreferredLanguages;
         try
         {
@@ -101,6 +105,18 @@ public class SettingsTests : CoreTest
         SpeakerNames.CallStarted();
         Assert.Equal("Them", SpeakerNames.Name("Them"));
         Assert.Equal("Ann", SpeakerNames.Name("You"));
+    }
+
+    [Fact]
+    public void RecentLogLeavesOutOlderDays()
+    {
+        Directory.CreateDirectory(Paths.AppData);
+        File.WriteAllText(ErrorLog.FilePath, "2020-01-01T00:00:00Z  › Quit\n");
+        ErrorLog.Record("shown M03: key\nrejected");
+
+        var recent = File.ReadAllLines(ErrorLog.Recent()!);
+
+        Assert.Matches(@"^\d{4}-\d\d-\d\dT\d\d:\d\d:\d\dZ  shown M03: key rejected$", Assert.Single(recent));
     }
 
     [Fact]
