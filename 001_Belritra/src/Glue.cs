@@ -7,7 +7,8 @@ using System.Windows.Media.Imaging;
 
 namespace Belritra;
 
-/// <summary>Window rectangles in physical pixels, for the settings window's frame size.</summary>
+/// <summary>Window and monitor rectangles in physical pixels: the settings window's frame, the
+/// panel's screen.</summary>
 static class Native
 {
     [StructLayout(LayoutKind.Sequential)]
@@ -23,6 +24,24 @@ static class Native
     [DllImport("user32.dll")]
     [return: MarshalAs(UnmanagedType.Bool)]
     public static extern bool GetClientRect(IntPtr hWnd, out RECT rect);
+
+    [StructLayout(LayoutKind.Sequential)]
+    public struct MONITORINFO
+    {
+        public int Size;
+        public RECT Monitor, Work;
+        public uint Flags;
+    }
+
+    public const uint MONITOR_DEFAULTTONEAREST = 2;
+
+    [DllImport("user32.dll")]
+    public static extern IntPtr MonitorFromWindow(IntPtr hwnd, uint flags);
+
+    /// <summary>The whole monitor and its work area, in the calling thread's DPI awareness.</summary>
+    [DllImport("user32.dll")]
+    [return: MarshalAs(UnmanagedType.Bool)]
+    public static extern bool GetMonitorInfo(IntPtr monitor, ref MONITORINFO info);
 }
 
 /// <summary>Keeps the program's windows out of screenshots, recordings and screen sharing: the
@@ -165,20 +184,10 @@ static class ScreenCapture
 {
     public sealed class TimedOut() : Exception("The screenshot took too long");
 
-    [StructLayout(LayoutKind.Sequential)]
-    struct MONITORINFO
-    {
-        public int Size;
-        public Native.RECT Monitor, Work;
-        public uint Flags;
-    }
-
-    const uint MONITOR_DEFAULTTONEAREST = 2, SRCCOPY = 0x00CC0020, CAPTUREBLT = 0x40000000;
+    const uint SRCCOPY = 0x00CC0020, CAPTUREBLT = 0x40000000;
     // DPI_AWARENESS_CONTEXT_PER_MONITOR_AWARE_V2
     static readonly IntPtr PerMonitorAware = new(-4);
 
-    [DllImport("user32.dll")] static extern IntPtr MonitorFromWindow(IntPtr hwnd, uint flags);
-    [DllImport("user32.dll")] static extern bool GetMonitorInfo(IntPtr monitor, ref MONITORINFO info);
     [DllImport("user32.dll")] static extern IntPtr SetThreadDpiAwarenessContext(IntPtr context);
     [DllImport("shcore.dll")] static extern int GetDpiForMonitor(IntPtr monitor, int type, out uint dpiX, out uint dpiY);
     [DllImport("user32.dll")] static extern IntPtr GetDC(IntPtr hwnd);
@@ -205,9 +214,9 @@ static class ScreenCapture
         var previous = SetThreadDpiAwarenessContext(PerMonitorAware);
         try
         {
-            var monitor = MonitorFromWindow(panel, MONITOR_DEFAULTTONEAREST);
-            var info = new MONITORINFO { Size = Marshal.SizeOf<MONITORINFO>() };
-            if (!GetMonitorInfo(monitor, ref info)) throw new Win32Exception();
+            var monitor = Native.MonitorFromWindow(panel, Native.MONITOR_DEFAULTTONEAREST);
+            var info = new Native.MONITORINFO { Size = Marshal.SizeOf<Native.MONITORINFO>() };
+            if (!Native.GetMonitorInfo(monitor, ref info)) throw new Win32Exception();
             var scale = GetDpiForMonitor(monitor, 0, out var dpi, out _) == 0 ? dpi / 96.0 : 1.0;
             var r = info.Monitor;
             int width = r.Right - r.Left, height = r.Bottom - r.Top;

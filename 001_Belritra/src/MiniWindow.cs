@@ -443,23 +443,12 @@ sealed class MiniWindow
         collapse.ToolTip = fold ? "Unfold the panel" : "Fold the panel";
     }
 
-    [StructLayout(LayoutKind.Sequential)]
-    struct MONITORINFO
-    {
-        public int Size;
-        public Native.RECT Monitor, Work;
-        public uint Flags;
-    }
-
-    [DllImport("user32.dll")] static extern IntPtr MonitorFromWindow(IntPtr hwnd, uint flags);
-    [DllImport("user32.dll")] static extern bool GetMonitorInfo(IntPtr monitor, ref MONITORINFO info);
-
     /// <summary>The panel to the top centre of its screen, under a laptop's camera, so looking at
     /// it reads as looking at the other side.</summary>
     public void SnapUnderCamera()
     {
-        var info = new MONITORINFO { Size = Marshal.SizeOf<MONITORINFO>() };
-        if (!GetMonitorInfo(MonitorFromWindow(new WindowInteropHelper(Panel).Handle, 2), ref info)) return;
+        var info = new Native.MONITORINFO { Size = Marshal.SizeOf<Native.MONITORINFO>() };
+        if (!Native.GetMonitorInfo(Native.MonitorFromWindow(new WindowInteropHelper(Panel).Handle, Native.MONITOR_DEFAULTTONEAREST), ref info)) return;
         var toPanel = PresentationSource.FromVisual(Panel)!.CompositionTarget.TransformFromDevice;
         var topLeft = toPanel.Transform(new Point(info.Work.Left, info.Work.Top));
         var bottomRight = toPanel.Transform(new Point(info.Work.Right, info.Work.Bottom));
