@@ -16,7 +16,6 @@ sealed class ImportWizard
     /// <summary>True while a call runs: its answers read these files.</summary>
     public bool DeleteLocked
     {
-        get => deleteLocked;
         set { deleteLocked = value; Refresh(); }
     }
 
