@@ -75,7 +75,7 @@ static class Models
             await Results.Json(new { error = new { message = "The model `" + model + "` does not exist", code = 404 } }, statusCode: 404).ExecuteAsync(context);
             return;
         }
-        if (!anthropic) Used.AddOrUpdate(Accounts.Credential(context.Request, "Bearer ")!, 1, (_, n) => n + 1);
+        if (provider.Provider == "openrouter") Used.AddOrUpdate(Accounts.Credential(context.Request, "Bearer ")!, 1, (_, n) => n + 1);
         var messages = body["messages"]!.AsArray();
         var system = anthropic ? (string)body["system"]! : (string)messages[0]!["content"]!;
         var content = messages[^1]!["content"]!;

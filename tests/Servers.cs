@@ -143,6 +143,33 @@ public class ServerTests : CoreTest, IClassFixture<StandInServer>
     }
 
     [Fact]
+    public async Task ALanguageSwitchMidCallReopensTheStream()
+    {
+        var transcript = new Transcript();
+        TaskCompletionSource back = new(), heard = new();
+        transcript.OnFinal = _ => heard.TrySetResult();
+        var channel = new DeepgramChannel("Them", transcript, [new("Main", DeepgramKey)], "en", [])
+        {
+            OnStatus = status => { if (status.EndsWith("reconnected")) back.TrySetResult(); },
+        };
+        await channel.Start();
+
+        // Refused: named, and the side is back on the language it had.
+        Assert.Equal("V05", (await channel.SwitchLanguage("xx"))?.Code);
+        await back.Task.WaitAsync(TimeSpan.FromSeconds(20));
+        Assert.Equal("en", channel.Language);
+
+        Assert.Null(await channel.SwitchLanguage("es"));
+        var speech = Wav.Read(Path.Combine(AppContext.BaseDirectory, "speech.wav"));
+        channel.Feed(speech, speech.Length, 1, 16000);
+        await heard.Task.WaitAsync(TimeSpan.FromSeconds(20));
+        await channel.Stop();
+
+        Assert.Equal("es", channel.Language);
+        Assert.Matches(@"^sound \d\.\d seconds$", Assert.Single(transcript.Lines).Text);
+    }
+
+    [Fact]
     public async Task ALanguageTheServiceRefusesIsNamed()
     {
         var channel = new DeepgramChannel("Them", new Transcript(), [new("Main", DeepgramKey)], "xx", []);
@@ -173,6 +200,19 @@ public class ServerTests : CoreTest, IClassFixture<StandInServer>
 
         Assert.Equal("Them: Can we start in May?\n\nAnswered by gemini-2.5-flash-lite — gemini-1.5-pro was busy." +
             "\n\nGoogle Gemini key “Spent” ran out of credit — answered with “Main”.", answer);
+    }
+
+    [Fact]
+    public async Task AModelThatJustFailedIsSkippedOnTheNextAnswer()
+    {
+        Defaults.Set("aiModels.gemini", ["gemini-2.0-pro", "gemini-2.5-flash-lite"]);
+        List<APIKey> keys = [new("Main", AIKey)];
+
+        for (var i = 0; i < 2; i++)
+            Assert.Equal("gemini-2.5-flash-lite", await CloudLLM.StreamResilient(AIProvider.Gemini, "gemini-2.0-pro", keys, "Answer.", "Them: Hi", _ => { }));
+
+        ErrorLog.Flush();
+        Assert.Single(File.ReadAllLines(ErrorLog.FilePath), l => l.Contains("gemini-2.0-pro") && l.EndsWith("cooling down"));
     }
 
     [Fact]
@@ -231,7 +271,11 @@ public class ServerTests : CoreTest, IClassFixture<StandInServer>
         Assert.Equal(["openrouter/free", "google/gemma-4-31b-it:free", "meta-llama/llama-4-scout:free", "nvidia/nemotron-3-super-120b:free"],
             await CloudLLM.ListModels(AIProvider.OpenRouter, AIKey));
         Assert.Equal(401, (await Assert.ThrowsAsync<CloudLLM.HTTPError>(() => CloudLLM.ListModels(AIProvider.OpenRouter, "sk-wrong"))).Code);
-        Assert.StartsWith("OK · free requests today: ", await CloudLLM.OpenRouterUsage(AIKey));
+        // Only OpenRouter's own requests count towards its daily allowance.
+        List<APIKey> backup = [new("Backup", "sk-stand-in-backup")];
+        await CloudLLM.Stream(AIProvider.OpenRouter, "openrouter/free", backup, "Answer.", "Them: Hi", _ => { });
+        await CloudLLM.Stream(AIProvider.Gemini, "gemini-2.5-flash", backup, "Answer.", "Them: Hi", _ => { });
+        Assert.Equal("OK · free requests today: 1 used, 49 left of 50", await CloudLLM.OpenRouterUsage("sk-stand-in-backup"));
         Assert.Equal("no credit left on this account", await CloudLLM.OpenRouterUsage(SpentKey));
         Assert.Equal("OK", await KeyStore.TestDeepgram(DeepgramKey));
         Assert.Equal("rejected by Deepgram", await KeyStore.TestDeepgram(AIKey));

@@ -258,7 +258,7 @@ sealed class ShortcutsPanel
         Build();
     }
 
-    [DllImport("user32.dll")]
+    [DllImport("user32.dll", CharSet = CharSet.Unicode)]
     static extern uint MapVirtualKey(uint code, uint mapType);
 
     /// <summary>What the keyboard layout prints on a punctuation key (",", ";"…); null for a key

@@ -76,7 +76,7 @@ static class Shell
     public static void Reveal(string path) => Process.Start("explorer.exe", "/select,\"" + path + "\"")?.Dispose();
 
     const uint FO_DELETE = 3;
-    const ushort FOF_SILENT = 0x4, FOF_NOCONFIRMATION = 0x10, FOF_ALLOWUNDO = 0x40, FOF_NOERRORUI = 0x400;
+    const ushort FOF_SILENT = 0x4, FOF_NOCONFIRMATION = 0x10, FOF_ALLOWUNDO = 0x40, FOF_NOERRORUI = 0x400, FOF_WANTNUKEWARNING = 0x4000;
 
     [StructLayout(LayoutKind.Sequential, CharSet = CharSet.Unicode)]
     struct SHFILEOPSTRUCT
@@ -101,7 +101,7 @@ static class Shell
         var operation = new SHFILEOPSTRUCT
         {
             wFunc = FO_DELETE, pFrom = Path.GetFullPath(folder) + "\0",
-            fFlags = FOF_ALLOWUNDO | FOF_NOCONFIRMATION | FOF_SILENT | FOF_NOERRORUI,
+            fFlags = FOF_ALLOWUNDO | FOF_NOCONFIRMATION | FOF_SILENT | FOF_NOERRORUI | FOF_WANTNUKEWARNING,
         };
         var result = SHFileOperation(ref operation);
         if (result != 0 || operation.fAnyOperationsAborted || Directory.Exists(folder))

@@ -140,10 +140,10 @@ sealed class MiniWindow
         return button;
     }
 
-    static CheckBox Switch(string label, string key, Action? changed = null)
+    static CheckBox Switch(string label, string key)
     {
         var box = new CheckBox { Content = label, IsChecked = Defaults.GetBool(key) };
-        box.Click += (_, _) => { Defaults.Set(key, box.IsChecked == true); changed?.Invoke(); };
+        box.Click += (_, _) => Defaults.Set(key, box.IsChecked == true);
         return box;
     }
 
@@ -190,7 +190,7 @@ sealed class MiniWindow
         [
             ("Sound", [new("Sound", [SoundPopup.Box]), new("Server", [RegionPopup.Box])]),
             ("Keys", [new("Voice2text", [keys]), new("AI for answers", [aiKeys])]),
-            ("After the call", [
+            ("The call", [
                 new("Auto answer", [Switch("Answer their questions by themselves", "autoAnswer")]),
                 new("Transcripts", [Switch("Save each call's transcript", "saveTranscripts"), Command("Open folder", () => OnOpenFolder?.Invoke())]),
                 new("Notes", [Switch("Write a summary and notes after the call", "showNotes")]),
@@ -204,7 +204,7 @@ sealed class MiniWindow
                 new("Shortcuts", [Command("Change shortcuts…", () => OnShortcuts?.Invoke())]),
             ]),
         ];
-        return new SettingsWindow(main, more, "Sound and server, keys, what happens after the call, word hints, text size and shortcuts");
+        return new SettingsWindow(main, more, "Sound and server, keys, the call, word hints, text size and shortcuts");
     }
 
     /// <summary>Places the settings beside the panel and shows them.</summary>
@@ -223,7 +223,10 @@ sealed class MiniWindow
     {
         var scale = TextSizes.Selected.Scale();
         root.LayoutTransform = new ScaleTransform(scale, scale);
+        // Widened to the left, so the right edge and its buttons stay on the screen.
+        var right = Panel.Left + Panel.Width;
         Panel.Width = 420 * scale;
+        Panel.Left = right - Panel.Width;
         Panel.FontFamily = new FontFamily(TextFonts.Selected switch
         {
             TextFont.Narrow => "Bahnschrift SemiCondensed, Arial Narrow",

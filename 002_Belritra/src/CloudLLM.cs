@@ -375,9 +375,8 @@ public static class CloudLLM
                 await StreamOverBlips(p, m, keys, system, prompt, images, purpose, onKeySwitch, t => { started = true; onText(t); }, token);
                 return m;
             }
-            // Key problems would fail the same way on every model, and text already on screen
-            // can't be restarted under another model's name.
-            catch (HTTPError e) when (!started && !token.IsCancellationRequested && !e.IsKeyProblem
+            // Text already on screen can't be restarted under another model's name.
+            catch (HTTPError e) when (!started && !token.IsCancellationRequested
                 && (e.Body == EmptyAnswer || e.Code is 404 or 429 || e.IsServerTrouble))
             {
                 CoolDown(m, e);
