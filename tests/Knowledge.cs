@@ -143,6 +143,9 @@ public class KnowledgeTests : CoreTest
 
         Assert.Equal("# Plans\n\n## Seats\n\n- Ten seats\n- Twenty seats\n\n| Plan | Price |\n| --- | --- |\n| Team | 20 € |\n", await Convert(html));
         Assert.Equal(Tables.ItemsNote + "\n\n| title | Riverside |\n\n- A1 — price: 900\n- A2 — price: 1000\n", await Convert(xml));
+        // Cells and rows may leave out their closing tags, the last ones too.
+        var loose = Write(Scratch(), "loose.html", "<table><tr><th>Plan<th>Price<tr><td>Team<td>20</table><p>Call us</p>");
+        Assert.Equal("| Plan | Price |\n| --- | --- |\n| Team | 20 |\n\nCall us\n", await Convert(loose));
     }
 
     [Fact]

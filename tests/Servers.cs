@@ -239,6 +239,7 @@ public class ServerTests : CoreTest, IClassFixture<StandInServer>
     public async Task NotesAreWrittenAndSavedAfterTheCall()
     {
         UseAI(AIProvider.Anthropic, "claude-haiku-4-5", new APIKey("Main", AIKey));
+        Defaults.Set("saveTranscripts", true);
         var transcript = Heard("You: Shall we sign today?", "Them: Send the contract first", "You: I will send it tonight");
         var notes = new TaskCompletionSource<(string Text, string? Path, string Note)>();
         var assistant = new Assistant { OnNotes = (text, path, note) => notes.TrySetResult((text, path, note)) };
@@ -249,6 +250,10 @@ public class ServerTests : CoreTest, IClassFixture<StandInServer>
         Assert.Equal(("You: I will send it tonight", ""), (text, note));
         Assert.StartsWith(Path.Combine(Home.Root, "Documents", "Belritra", "Notes "), path);
         Assert.Matches(@"^# Meeting notes — .+\n\nYou: I will send it tonight\n\n---\nNotes by Belritra Free", File.ReadAllText(path!));
+        // A call started a second later keeps the transcript of the one before.
+        await Task.Delay(1000);
+        Heard("Them: One more thing");
+        Assert.Contains(Directory.GetFiles(Transcript.Folder, "Transcript *"), f => File.ReadAllText(f).Contains("Them: Send the contract first"));
     }
 
     [Fact]
@@ -279,6 +284,14 @@ public class ServerTests : CoreTest, IClassFixture<StandInServer>
         Assert.Equal("no credit left on this account", await CloudLLM.OpenRouterUsage(SpentKey));
         Assert.Equal("OK", await KeyStore.TestDeepgram(DeepgramKey));
         Assert.Equal("rejected by Deepgram", await KeyStore.TestDeepgram(AIKey));
+
+        // A server that never answers times out as a network error.
+        var server = Environment.GetEnvironmentVariable("BELRITRA_SERVER");
+        using var silent = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
+        silent.Start();
+        Environment.SetEnvironmentVariable("BELRITRA_SERVER", "http://" + silent.LocalEndpoint);
+        try { Assert.Equal(NetError.Kind.TimedOut, (await Assert.ThrowsAsync<NetError>(() => Http.Fetch(new(HttpMethod.Get, "https://openrouter.ai/api/v1/key"), 1))).Code); }
+        finally { Environment.SetEnvironmentVariable("BELRITRA_SERVER", server); }
     }
 
     [Fact]

@@ -49,6 +49,12 @@ public class SettingsTests : CoreTest
         Assert.Equal(new APIKey("Key 1", "secret-1"), keys[0]);
         Assert.DoesNotContain("secret-1", File.ReadAllText(KeyStore.FilePath));
         Assert.Empty(KeyStore.Load("gemini"));
+        // A file that is locked at the first read is read again, not saved over.
+        KeyStore.Reload();
+        using (new FileStream(KeyStore.FilePath, FileMode.Open, FileAccess.Read, FileShare.None)) KeyStore.Load("gemini");
+        KeyStore.Save([new APIKey("Main", "gemini-key")], "gemini");
+        KeyStore.Reload();
+        Assert.Equal(KeyStore.StoreLimit, KeyStore.Load("deepgram").Count);
     }
 
     [Fact]
@@ -147,6 +153,13 @@ public class SettingsTests : CoreTest
         Assert.Equal(VoiceProvider.Deepgram, VoiceProviders.Selected);
         ProAccount.TestPro = true;
         Assert.Equal(VoiceProvider.Belritra, VoiceProviders.Selected);
+
+        // A file that is locked at the first read is read again, not saved over.
+        Defaults.Reload();
+        using (new FileStream(Defaults.FilePath, FileMode.Open, FileAccess.Read, FileShare.None)) _ = Transcript.AutoAnswer;
+        Defaults.Set("saveTranscripts", true);
+        Defaults.Reload();
+        Assert.True(Transcript.AutoAnswer);
     }
 
     [Fact]

@@ -663,7 +663,12 @@ sealed class AppController
         folderName = folderName.Trim('.', ' ');
         if (folderName.Length == 0) return;
         string folder = Path.Combine(KnowledgeBase.Root, "KN_" + folderName);
-        try { Directory.CreateDirectory(folder); } catch { }
+        try { Directory.CreateDirectory(folder); }
+        catch (Exception error)
+        {
+            Alert.Show("Couldn’t create “" + name + "”", error.Message);
+            return;
+        }
         ReloadKBs(Path.GetFileName(folder));
         AddFiles();
     }
@@ -905,12 +910,15 @@ sealed class AppController
     private void CopyPlain(List<(string Path, string Name)> files)
     {
         try { Directory.CreateDirectory(activeKB); } catch { }
+        List<string> failed = [];
         foreach (var (path, name) in files)
         {
             try { File.Copy(path, Path.Combine(activeKB, name), overwrite: true); }
-            catch { }
+            catch (Exception error) { failed.Add(name + ": " + error.Message); }
         }
-        window.SetStatus($"Indexing {files.Count} file(s)…");
+        if (failed.Count > 0)
+            Alert.Show(failed.Count == 1 ? "This file couldn’t be added" : $"{failed.Count} files couldn’t be added", string.Join("\n", failed));
+        window.SetStatus($"Indexing {files.Count - failed.Count} file(s)…");
         Reindex();
     }
 
@@ -1516,8 +1524,8 @@ sealed class AppController
                     window.SetCollapsed(false);
                     break;
                 case "copynotes":
-                    try { System.Windows.Clipboard.SetText(lastNotes); } catch { }
-                    window.SetStatus("Notes copied");
+                    try { System.Windows.Clipboard.SetText(lastNotes); window.SetStatus("Notes copied"); }
+                    catch { window.SetStatus("Couldn’t copy the notes — try again"); }
                     break;
                 case "opennotes":
                     if (lastNotesPath is not { } notesPath) break;
@@ -1527,6 +1535,10 @@ sealed class AppController
                 {
                     string? token = System.Web.HttpUtility.ParseQueryString(url.Query).Get("token");
                     if (token == null || !token.StartsWith("rt_", StringComparison.Ordinal)) break;
+                    // Any page can open this link, so the account changes only on the user's yes.
+                    if (new Alert("Sign in to Belritra with this link?",
+                            "Only if you just signed in on the Belritra account page. Calls saved to the account go to the one this link signs in to.")
+                        .Button("Sign in").Button("Cancel").Run() != 0) break;
                     SignedIn(token);
                     break;
                 }

@@ -48,6 +48,9 @@ sealed class WinDocuments : IDocumentPlatform
             // Orientation is applied before recognition so the boxes match the upright image.
             var software = decoder.GetSoftwareBitmapAsync(Windows.Graphics.Imaging.BitmapPixelFormat.Bgra8, Windows.Graphics.Imaging.BitmapAlphaMode.Premultiplied, transform, Windows.Graphics.Imaging.ExifOrientationMode.RespectExifOrientation, Windows.Graphics.Imaging.ColorManagementMode.DoNotColorManage).AsTask().GetAwaiter().GetResult();
             using var pixels = software;
+            // Boxes are normalised by the bitmap as recognised, which a photo turned by 90 degrees
+            // has with width and height swapped.
+            width = (uint)software.PixelWidth; height = (uint)software.PixelHeight;
             var result = eng.RecognizeAsync(software).AsTask().GetAwaiter().GetResult();
 
             var lines = new List<Belritra.Layout.Line>();
@@ -169,6 +172,8 @@ static class RichText
         // result stays null.
         var thread = new Thread(() => { try { result = Read(path); } catch (Exception error) { ErrorLog.Record("rtf: " + error.GetType().Name); } });
         thread.SetApartmentState(ApartmentState.STA);
+        // In the background, so a read that never ends doesn't keep the app from exiting.
+        thread.IsBackground = true;
         thread.Start();
         // Join returns after at most 30 seconds. A read still running then leaves the result null.
         thread.Join(TimeSpan.FromSeconds(30));

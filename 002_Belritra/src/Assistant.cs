@@ -203,7 +203,7 @@ public sealed class Assistant
                     }
                 }
                 string final = latest + sources + into + check;
-                Main(() => OnUpdate?.Invoke(final, true));
+                Main(() => { if (!token.IsCancellationRequested) OnUpdate?.Invoke(final, true); });
             }
             catch (Exception e)
             {
@@ -215,11 +215,11 @@ public sealed class Assistant
                 if (NetError.From(e) != null && latest.Length > 0)
                 {
                     string cut = Citations.Split(latest).Reply + "\n\n(Connection lost — the answer is cut off. Press again to retry.)";
-                    Main(() => OnUpdate?.Invoke(cut, true));
+                    Main(() => { if (!token.IsCancellationRequested) OnUpdate?.Invoke(cut, true); });
                     return;
                 }
                 Problem problem = CloudLLM.ProblemFor(e, provider);
-                Main(() => OnProblem?.Invoke(problem));
+                Main(() => { if (!token.IsCancellationRequested) OnProblem?.Invoke(problem); });
             }
         });
     }

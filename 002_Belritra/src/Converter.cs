@@ -202,7 +202,7 @@ public static class Converter {
     static async Task<Result> Image(string path, Action<int, int> progress, CancellationToken token) {
         byte[] bytes;
         try { bytes = await File.ReadAllBytesAsync(path, token); }
-        catch { throw new Failure("Can’t open this image"); }
+        catch (Exception e) when (e is not OperationCanceledException) { throw new Failure("Can’t open this image"); }
         // OCR counts as a single step, so progress goes from 0 of 1 to 1 of 1.
         progress(0, 1);
         var text = await Task.Run(() => Layout.Markdown(P.Ocr(bytes)), token);

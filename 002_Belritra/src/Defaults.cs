@@ -34,12 +34,19 @@ public static class Defaults
             if (File.Exists(FilePath) && JsonNode.Parse(File.ReadAllText(FilePath)) is JsonObject o)
                 foreach (var (k, v) in o) d[k] = v?.DeepClone();
         }
-        catch (Exception e) { ErrorLog.Record("settings.json: " + e.GetType().Name); }
+        catch (Exception e)
+        {
+            ErrorLog.Record("settings.json: " + e.GetType().Name);
+            // A file that is there but can't be read now isn't kept as empty settings: the next
+            // read tries it again, and nothing is saved over it meanwhile.
+            if (e is IOException or UnauthorizedAccessException) return d;
+        }
         return cache = d;
     }
 
     private static void Save()
     {
+        if (cache == null) return;
         var o = new JsonObject();
         // Cloned again because the cached nodes stay in the cache, and adding them to a second
         // JsonObject would try to re-parent them.

@@ -52,7 +52,9 @@ public static class Http
         // This deadline spans send and body together. Example: 10 s with headers at 8 s leaves 2 s
         // for the body.
         cts.CancelAfter(TimeSpan.FromSeconds(seconds));
-        var resp = await Send(req, seconds, cts.Token).ConfigureAwait(false);
+        // Send gets the caller's token and its own deadline of the same length, so a send that runs
+        // out of time is told apart from the caller's cancel.
+        var resp = await Send(req, seconds, token).ConfigureAwait(false);
         try
         {
             var body = await resp.Content.ReadAsStringAsync(cts.Token).ConfigureAwait(false);
@@ -61,8 +63,9 @@ public static class Http
         }
         catch (OperationCanceledException) when (!token.IsCancellationRequested)
         {
+            resp.Dispose();
             throw new NetError(NetError.Kind.TimedOut, "timed out reading the reply");
         }
-        catch (Exception e) when (NetError.From(e) is { } ne) { throw ne; }
+        catch (Exception e) when (NetError.From(e) is { } ne) { resp.Dispose(); throw ne; }
     }
 }

@@ -45,6 +45,13 @@ public static class KeyStore
                     if (plain == null) throw new CryptographicException("bad file");
                     all = JsonSerializer.Deserialize<Dictionary<string, List<APIKey>>>(plain) ?? new();
                 }
+                // A file locked or unreadable for now isn't kept as no keys: the next read tries
+                // it again, so a Save doesn't write over the keys it holds.
+                catch (Exception e) when (e is IOException or UnauthorizedAccessException)
+                {
+                    ErrorLog.Record("keys.enc: " + e.GetType().Name);
+                    return all;
+                }
                 catch (Exception e)
                 {
                     // The unreadable file stays on disk until the next Save replaces it.

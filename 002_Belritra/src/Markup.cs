@@ -84,8 +84,12 @@ public static partial class Markup
       if (blank && (kind.Length == 0 || !"-0123456789".Contains(kind[0]))) lines.Add("");
       prefix = "";
     }
+    // A cell or row still open when the next one, or the table's end, comes is closed first.
+    void EndCell() { if (cell != null) { (row ??= new()).Add(Ws.Replace(cell.ToString(), " ").Trim('\t', ' ')); cell = null; } }
+    void EndRow() { EndCell(); if (row != null) { rows.Add(row); row = null; } }
     void EndTable()
     {
+      EndRow();
       // A table with fewer than two columns, or with any cell over 400 characters, becomes plain
       // paragraphs.
       bool plain = (rows.Count == 0 ? 0 : rows.Max(r => r.Count)) < 2 || rows.SelectMany(r => r).Any(c => c.Length > 400);
@@ -120,9 +124,9 @@ public static partial class Markup
       // Nested tables only change the depth. Rows and cells are collected at depth 1 only, and the
       // paragraph before is flushed only when the outermost table opens.
       if (name == "table") { if (end) { table = Math.Max(table - 1, 0); if (table == 0) EndTable(); } else { if (table == 0) Flush(); table++; } continue; }
-      if (name == "tr" && table == 1) { if (end && row != null) { rows.Add(row); row = null; } else if (!end) row = new(); continue; }
+      if (name == "tr" && table == 1) { EndRow(); if (!end) row = new(); continue; }
       // A cell closed without an open row starts one.
-      if (name is "td" or "th" && table == 1) { if (end && cell != null) { (row ??= new()).Add(Ws.Replace(cell.ToString(), " ").Trim('\t', ' ')); cell = null; } else if (!end) cell = new(); continue; }
+      if (name is "td" or "th" && table == 1) { EndCell(); if (!end) cell = new(); continue; }
       if (inCell)
       {
         // Other tags inside a cell are dropped. These become a space so the words on either side

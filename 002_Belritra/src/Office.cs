@@ -596,13 +596,13 @@ public static class Office
                             int cols = int.TryParse(cell["number-columns-repeated"], out int repeated) ? repeated : 1;
                             // Repeated cells stop at MaxColumns. Once the row is full the bound
                             // goes to zero or below and nothing more is added.
-                            for (int k = 0; k < Math.Min(cols, MaxColumns - cells.Count); k++) cells.Add(cellText);
+                            for (int k = 0, count = Math.Min(cols, MaxColumns - cells.Count); k < count; k++) cells.Add(cellText);
                         }
                         while (cells.Count > 0 && cells[^1].Length == 0) cells.RemoveAt(cells.Count - 1);
                         int repeat = int.TryParse(c["number-rows-repeated"], out int r) ? r : 1;
                         // An empty row is written once however often it repeats, so long blank
                         // runs cost one row. A filled row is copied up to the row limit.
-                        for (int k = 0; k < Math.Min(cells.Count == 0 ? 1 : repeat, MaxRows - grid.Count); k++)
+                        for (int k = 0, count = Math.Min(cells.Count == 0 ? 1 : repeat, MaxRows - grid.Count); k < count; k++)
                             grid.Add(cells.ToList());
                         break;
                     case "table-header-rows" or "table-rows" or "table-row-group": rows(c); break;

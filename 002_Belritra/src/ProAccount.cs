@@ -151,7 +151,7 @@ public static class ProAccount
 	private static string Fmt(double h)
 		=> h == Math.Round(h)
 			? ((long)h).ToString(System.Globalization.CultureInfo.InvariantCulture)
-			: h.ToString("F1", System.Globalization.CultureInfo.InvariantCulture);
+			: h.ToString("0.#", System.Globalization.CultureInfo.InvariantCulture);
 
 	/// <summary>
 	/// Field order matches the constructor call in Refresh.

@@ -104,7 +104,8 @@ public static partial class Tables
                 // Only the next four characters are read for a suffix, lowercased. "k" and "тыс"
                 // may follow one space; "m" must touch the number.
                 var unit = (rest.Length > 4 ? rest[..4] : rest).ToLowerInvariant();
-                if (unit.StartsWith("k") || unit.StartsWith(" k") || unit.StartsWith("тыс") || unit.StartsWith(" тыс"))
+                // A "k" that starts a word, as in "km" or "kg", is a unit, not thousands.
+                if (Regex.IsMatch(unit, @"^ ?k(?!\p{L})") || unit.StartsWith("тыс") || unit.StartsWith(" тыс"))
                     n *= 1000;
                 // "m" means millions, but not square metres, months or minutes.
                 if (unit.StartsWith("m") && !unit.StartsWith("m²") && !unit.StartsWith("m2")

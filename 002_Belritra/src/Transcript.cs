@@ -32,7 +32,9 @@ public sealed class Transcript {
         Call++;
         Lines.Clear();
         Partial.Clear();
-        stamp = DateTime.Now.ToString("yyyy-MM-dd HH-mm", CultureInfo.InvariantCulture);
+        // Down to the second, so a call started in the same minute as the last one gets files of
+        // its own.
+        stamp = DateTime.Now.ToString("yyyy-MM-dd HH-mm-ss", CultureInfo.InvariantCulture);
         filePath = null;
         if (!SaveTranscripts) { return; }
         try {
@@ -54,9 +56,9 @@ public sealed class Transcript {
         if (t.EndsWith('?') || t.EndsWith('¿')) { return true; }
         var open = new StringBuilder();
         foreach (char c in t) {
-            // Only the first run of letters counts as the opening word: "¿qué tal estás" gives
-            // "qué".
-            if (char.IsLetter(c)) { open.Append(c); continue; }
+            // Only the first run of letters, with hyphens inside it, counts as the opening word:
+            // "¿qué tal estás" gives "qué", "est-ce que" gives "est-ce".
+            if (char.IsLetter(c) || c == '-' && open.Length > 0) { open.Append(c); continue; }
             if (open.Length > 0) { break; }
         }
         return QuestionWords.Contains(open.ToString());
