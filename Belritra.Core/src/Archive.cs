@@ -101,9 +101,9 @@ public static class Archive {
         var invalid = Path.GetInvalidFileNameChars().Concat(['<', '>', ':', '"', '|', '?', '*']).ToHashSet();
         // Windows-forbidden and control characters become '_' on every platform, and trailing dots
         // and spaces are trimmed. For example, "a\b:c.txt. " → "b_c.txt".
-        var name_ = new string(name.Select(c => invalid.Contains(c) || c < ' ' ? '_' : c).ToArray())
+        var safe = new string(name.Select(c => invalid.Contains(c) || c < ' ' ? '_' : c).ToArray())
             .TrimEnd('.', ' ');
-        return name_ is "." or ".." ? "" : name_;
+        return safe is "." or ".." ? "" : safe;
     }
 
     /// <summary>Folder entries, what the Mac wrote along (__MACOSX) and hidden files.</summary>

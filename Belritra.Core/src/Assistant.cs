@@ -10,7 +10,7 @@ public sealed class Assistant
     /// <summary>The callbacks are the page's: the text to show, and whether it is final.</summary>
     public Action<string, bool>? OnUpdate;
     public KnowledgeBase? Knowledge;
-    private CancellationTokenSource? task;
+    private CancellationTokenSource? request;
     /// <summary>What the page shows when a request can't start or fails.</summary>
     public Action<Problem>? OnProblem;
     /// <summary>The written notes, the path they were saved to (null when not saved) and
@@ -81,16 +81,16 @@ public sealed class Assistant
 
         // A newer request cancels the one before it; each request keeps its own token, so an
         // earlier request's late callbacks see it cancelled and show nothing.
-        task?.Cancel();
+        request?.Cancel();
         CancellationTokenSource cts = new();
-        task = cts;
+        request = cts;
         CancellationToken token = cts.Token;
         LastStarted = DateTime.UtcNow;
         string callBrief = Brief.Trim();
         // Whether both sides of the call are captured decides how the prompt tells the
         // model to read the labelled transcript.
-        bool thisCall = Defaults.GetString("mode") != CaptureModes.Raw(CaptureMode.ThemOnly);
-        string instructions = Prompts.AnswerSystem(callBrief, thisCall, fast, images.Count);
+        bool bothSides = Defaults.GetString("mode") != CaptureModes.Raw(CaptureMode.ThemOnly);
+        string instructions = Prompts.AnswerSystem(callBrief, bothSides, fast, images.Count);
         string conversation = string.Join("\n", lines);
         // The search query is the last three lines from "Them" plus their unfinished line; when
         // all of that is blank, the last three lines of either speaker are used instead.
@@ -255,7 +255,7 @@ public sealed class Assistant
         {
             string code = SpeechLanguage.Selected;
             // When no entry matches, FirstOrDefault returns a default tuple whose Item1 is null.
-            string? name = SpeechLanguage.All.FirstOrDefault(l => l.Item2 == code).Item1;
+            string? name = SpeechLanguage.All.FirstOrDefault(l => l.Code == code).Title;
             if (name == null || code == "multi")
                 return "the language the people speak in the transcript";
             // The part in parentheses is dropped, so a name like "English (US)" becomes "English".

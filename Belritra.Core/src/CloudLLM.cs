@@ -243,8 +243,8 @@ public static class CloudLLM
             {
                 // The first listed property that is present wins, and its raw JSON text is shown.
                 // With none present, "?" is shown.
-                string gm(string[] names) { foreach (var n in names) if (v.TryGetProperty(n, out var x)) return x.ToString(); return "?"; }
-                return $"OK · free requests today: {gm(new[] { "used" })} used, {gm(new[] { "remaining" })} left of {gm(new[] { "limit", "total" })}";
+                string Field(string[] names) { foreach (var n in names) if (v.TryGetProperty(n, out var x)) return x.ToString(); return "?"; }
+                return $"OK · free requests today: {Field(new[] { "used" })} used, {Field(new[] { "remaining" })} left of {Field(new[] { "limit", "total" })}";
             }
             return "OK";
         }
@@ -545,7 +545,7 @@ public static class CloudLLM
                                  : err["code"] is JsonValue s && s.TryGetValue<string>(out var cs) && int.TryParse(cs, out var cn) ? cn : 0;
                         throw new HTTPError(errorCode, data.Length > 400 ? data[..400] : data);
                     }
-                    if (o["choices"] is JsonArray ch && ch.Count > 0 && ch[0] is JsonObject c0 && c0["delta"] is JsonObject dd && dd["content"] is JsonValue jv && jv.TryGetValue<string>(out var cs2)) { text.Append(cs2); onText(text.ToString()); }
+                    if (o["choices"] is JsonArray ch && ch.Count > 0 && ch[0] is JsonObject c0 && c0["delta"] is JsonObject dd && dd["content"] is JsonValue jv && jv.TryGetValue<string>(out var content)) { text.Append(content); onText(text.ToString()); }
                 }
             }
             // Code 0 with this body reads as an unexpected error. A decline counts as an answer

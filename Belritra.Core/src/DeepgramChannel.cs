@@ -21,7 +21,7 @@ public sealed partial class DeepgramChannel : ISpeechChannel
     public Action<string>? OnStatus;
     public Action<Problem>? OnProblem;
     private readonly object gate = new();
-    private Connection? task;
+    private Connection? connection;
     private int keyIndex;
     private volatile bool stopped;
     private string committed = ""; //text finalised from Deepgram's is_final pieces
@@ -103,12 +103,12 @@ public sealed partial class DeepgramChannel : ISpeechChannel
     {
         lock (gate)
         {
-            if (task == null || stopped) return;
+            if (connection == null || stopped) return;
             aliveTicks++;
             // Six 5 s ticks make the 30 s period. LogProgress runs under gate and swaps period for
             // a fresh one.
             if (aliveTicks % ProgressEveryTicks == 0) LogProgress();
-            task.SendText("{\"type\":\"KeepAlive\"}");
+            connection.SendText("{\"type\":\"KeepAlive\"}");
         }
     }
 
@@ -214,7 +214,7 @@ public sealed partial class DeepgramChannel : ISpeechChannel
                 var t = new Connection(ws);
                 lock (gate)
                 {
-                    task = t;
+                    connection = t;
                     // A new connection counts audio from zero, so offsets and resumes from the old
                     // one would place results at the wrong time.
                     sentSeconds = 0;
@@ -309,16 +309,16 @@ public sealed partial class DeepgramChannel : ISpeechChannel
         }
         catch (Exception e) { failure = e; }
         bool current;
-        lock (gate) current = t == task;
-        // When SwitchLanguage or Stop has cleared or replaced task, the old connection ends here
+        lock (gate) current = t == connection;
+        // When SwitchLanguage or Stop has cleared or replaced connection, the old one ends here
         // without a reconnect.
         if (stopped || !current) return; //we switched keys on purpose
         // An aborted socket has no close status, which is logged as 0.
         int code = (int?)t.Socket.CloseStatus ?? 0;
         string desc = t.Socket.CloseStatusDescription ?? "";
         ErrorLog.Record($"stream {Speaker} dropped · close {code}" + (desc.Length == 0 ? "" : " " + desc) + (failure == null ? "" : " · " + failure.GetType().Name));
-        // Clearing task first makes Feed keep audio in the backlog until a connection is back.
-        lock (gate) task = null;
+        // Clearing connection first makes Feed keep audio in the backlog until a connection is back.
+        lock (gate) connection = null;
         t.Cancel();
         Commit();
         //Pro-only close code the client would otherwise retry forever: the call is too long
@@ -345,7 +345,7 @@ public sealed partial class DeepgramChannel : ISpeechChannel
                 try
                 {
                     await Connect(keyIndex);
-                    if (stopped) { lock (gate) { task?.Cancel(); task = null; } return; }
+                    if (stopped) { lock (gate) { connection?.Cancel(); connection = null; } return; }
                     ErrorLog.Record($"stream {Speaker} · reconnected");
                     OnStatus?.Invoke("● Listening · " + side + " reconnected");
                     return;
@@ -623,7 +623,7 @@ public sealed partial class DeepgramChannel : ISpeechChannel
             if (pcm.Length == 0) return;
             var bytes = new byte[pcm.Length * 2];
             Buffer.BlockCopy(pcm, 0, bytes, 0, bytes.Length);
-            if (task == null)
+            if (connection == null)
             {
                 //offline must not throw the mic away: keep the newest 20 s of live audio until a key connects
                 backlog = [.. backlog, .. pendingAudio.ToArray(), .. bytes];
@@ -632,7 +632,7 @@ public sealed partial class DeepgramChannel : ISpeechChannel
                 if (backlog.Length > MaxBacklogBytes) backlog = backlog[^MaxBacklogBytes..];
                 return;
             }
-            var t = task;
+            var t = connection;
             if (!Gate(bytes, pcm, t)) return;
             pendingAudio.Write(bytes);
             if (pendingAudio.Length < MinChunkBytes) return;
@@ -649,12 +649,12 @@ public sealed partial class DeepgramChannel : ISpeechChannel
         Connection? old;
         lock (gate)
         {
-            old = task;
+            old = connection;
             if (old != null && pendingAudio.Length > 0) Send(pendingAudio.ToArray(), old); //the unfinished chunk belongs to the conversation already in progress
             pendingAudio = new MemoryStream();
-            // With task null, Feed keeps audio in the backlog during the switch, and the new
+            // With connection null, Feed keeps audio in the backlog during the switch, and the new
             // connection sends it first.
-            task = null;
+            connection = null;
             language = code;
             vocabulary = allVocabulary; //a keyterm list dropped on an earlier refusal is tried again in full
         }
@@ -673,7 +673,7 @@ public sealed partial class DeepgramChannel : ISpeechChannel
             await Connect(keyIndex); //same Deepgram key: the balance is the same, only the listener's language differs
             // Stop may have run while this was connecting and seen no connection, so the new one
             // is closed here.
-            if (stopped) { lock (gate) { task?.Cancel(); task = null; } }
+            if (stopped) { lock (gate) { connection?.Cancel(); connection = null; } }
             return null;
         }
         catch (StreamFailure fail) when (fail.Kind == 4)
@@ -700,10 +700,10 @@ public sealed partial class DeepgramChannel : ISpeechChannel
         lock (gate)
         {
             // The partial chunk is sent before stopped is set, since Feed drops audio after that.
-            if (pendingAudio.Length > 0 && task != null) Send(pendingAudio.ToArray(), task);
+            if (pendingAudio.Length > 0 && connection != null) Send(pendingAudio.ToArray(), connection);
             pendingAudio = new MemoryStream();
             stopped = true;
-            t = task;
+            t = connection;
         }
         keepAlive?.Dispose();
         t?.SendText("{\"type\":\"CloseStream\"}");
@@ -713,7 +713,7 @@ public sealed partial class DeepgramChannel : ISpeechChannel
         if (t != null) await t.Close();
         lock (gate)
         {
-            task = null;
+            connection = null;
             ErrorLog.Record("stream " + Speaker + " total · " + Describe(total));
         }
     }

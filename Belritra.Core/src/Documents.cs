@@ -396,9 +396,9 @@ public sealed class KnowledgeBase
         var index = new Index();
         var all = new List<Chunk>();
         // A file with a converted Markdown of the same name in any knowledge folder is read through that Markdown only.
-        var md = files.Select(f => Path.GetFileName(f).ToLowerInvariant()).ToHashSet();
+        var names = files.Select(f => Path.GetFileName(f).ToLowerInvariant()).ToHashSet();
         foreach (var path in files)
-          if (!md.Contains(Path.GetFileName(path).ToLowerInvariant() + ".md"))
+          if (!names.Contains(Path.GetFileName(path).ToLowerInvariant() + ".md"))
         {
             var name = Path.GetFileName(path);
             // Hidden files are still indexed. They are only kept out of the report's skip lists.
@@ -411,27 +411,27 @@ public sealed class KnowledgeBase
             DateTime modified;
             // If the timestamp can't be read, rows are dated now.
             try { modified = File.GetLastWriteTime(path); } catch { modified = DateTime.Now; }
-            string? translation = null;
+            string? markdown = null;
             // A Markdown conversion of a sheet or item document is read as that document's text.
             if (ext == "md" && (TableTypes.Contains(stem) || ItemTypes.Contains(stem)))
             {
-                try { translation = File.ReadAllText(path); } catch { }
+                try { markdown = File.ReadAllText(path); } catch { }
             }
             else if (ItemTypes.Contains(ext))
             {
-                try { translation = Markdown(path); } catch { }
+                try { markdown = Markdown(path); } catch { }
             }
             // Sheets and item documents land as table rows; their remaining text is still chunked.
             List<TableRow>? items;
-            if (!TableTypes.Contains(ext)) items = translation is not null ? Tables.ParseItems(translation, SourceName(path), modified) : null;
+            if (!TableTypes.Contains(ext)) items = markdown is not null ? Tables.ParseItems(markdown, SourceName(path), modified) : null;
             else
             {
                 var table = Tables.Read(path);
                 items = table is null ? null : Tables.Parse(table, name, modified);
             }
-            // Sheets and item documents skip extraction. A plain csv or tsv has no translation, so
+            // Sheets and item documents skip extraction. A plain csv or tsv has no Markdown, so
             // it adds rows but no snippets.
-            if (items is not null) { index.Rows.AddRange(items); index.Report.Files++; ReadLines(path, PagesOf(translation is not null ? Tables.NotItems(translation) : "")); continue; }
+            if (items is not null) { index.Rows.AddRange(items); index.Report.Files++; ReadLines(path, PagesOf(markdown is not null ? Tables.NotItems(markdown) : "")); continue; }
             var pages = Extract(path);
             if (pages.Count == 0)
             {

@@ -319,9 +319,8 @@ public static class Mail
             var v = headers.FirstOrDefault(x => x.Name == name).Value ?? "";
             var parts = v.Split(';');
             var dict = new Dictionary<string, string>();
-            foreach (var rawKv in parts.Skip(1))
+            foreach (var kv in parts.Skip(1))
             {
-                var kv = rawKv;
                 var eq = kv.IndexOf('=');
                 if (eq < 0)
                 {

@@ -53,7 +53,7 @@ public static partial class Markup
       if (inRecords.Contains(n)) return;
       // An element with any non-blank text of its own becomes one line holding all its descendant
       // text, and its child elements are not visited separately.
-      if (string.Concat(n.Children.Where(@as => @as.Name == "#text").Select(at => at.Text)).Trim().Length > 0)
+      if (string.Concat(n.Children.Where(c => c.Name == "#text").Select(c => c.Text)).Trim().Length > 0)
       {
         // Escaped so that a '|' in the value does not split the cell.
         string value = Ws.Replace(AllText(n), " ").Trim('\t', ' ').Replace("|", "\\|");
@@ -66,7 +66,7 @@ public static partial class Markup
     var pieces = new List<string>();
     if (tables.Count > 0) pieces.Add("<!-- One row per item: an answer about an item gets only its own row, so prices come only from the matching row -->");
     if (lines.Count > 0) pieces.Add(string.Join("\n", lines));
-    if (tables.Count > 0) pieces.Add(string.Join("\n", tables.Select(i => "- " + i.Line)));
+    if (tables.Count > 0) pieces.Add(string.Join("\n", tables.Select(r => "- " + r.Line)));
     return string.Join("\n\n", pieces) + "\n";
   }
 

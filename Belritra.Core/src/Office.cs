@@ -137,9 +137,9 @@ public static class Office
                 var num = c.First("pPr")?.First("numPr");
                 if (num != null)
                 {
-                    int level2 = int.TryParse(num.First("ilvl")?["val"], out int il) ? il : 0;
+                    int listLevel = int.TryParse(num.First("ilvl")?["val"], out int il) ? il : 0;
                     // List items are indented two spaces per numbering level, capped at level 6.
-                    outList.Add(new string(' ', Math.Min(level2, 6) * 2) + "- " + text);
+                    outList.Add(new string(' ', Math.Min(listLevel, 6) * 2) + "- " + text);
                     continue;
                 }
                 outList.Add(text);
@@ -294,10 +294,10 @@ public static class Office
 
     private static List<Format> CellStyles(Zip zip)
     {
-        Xml.Node? sheet = zip.Xml("xl/styles.xml");
-        if (sheet == null) return [];
+        Xml.Node? stylesheet = zip.Xml("xl/styles.xml");
+        if (stylesheet == null) return [];
         var custom = new Dictionary<int, Format>();   // a format code this workbook defined itself, and what it comes to
-        foreach (var fmt in sheet.First("numFmts")?.Children ?? [])
+        foreach (var fmt in stylesheet.First("numFmts")?.Children ?? [])
         {
             if (fmt.Name != "numFmt" || !int.TryParse(fmt["numFmtId"], out int number)) continue;
             if (fmt["formatCode"] is not string code) continue;
@@ -308,7 +308,7 @@ public static class Office
             else if (bare.Contains('y') || bare.Contains('d') || (bare.Contains('m') && !bare.Contains('#') && !bare.Contains('0')))
                 custom[number] = Format.Date;
         }
-        var styles = sheet.First("cellXfs")?.Children.Where(c => c.Name == "xf")
+        var styles = stylesheet.First("cellXfs")?.Children.Where(c => c.Name == "xf")
             ?? Enumerable.Empty<Xml.Node>();
         return styles.Select(xf =>
         {
@@ -406,7 +406,7 @@ public static class Office
         var parts = pres.First("sldIdLst")?.Children
             .Select(s => s["id", "r"] is string rid && rels.TryGetValue(rid, out string? p) ? p : null)
             .Where(p => p != null).ToList() ?? [];
-        var preceded = new List<string>();
+        var slides = new List<string>();
         for (int n = 0; n < parts.Count; n++)
         {
             string part = parts[n]!;
@@ -424,9 +424,9 @@ public static class Office
             }
             // Slides are numbered by their place in the presentation's list, so a slide whose part
             // cannot be read leaves a gap in the numbering.
-            preceded.Add(SlideMarker(n + 1) + "\n" + string.Join("\n\n", blocks));
+            slides.Add(SlideMarker(n + 1) + "\n" + string.Join("\n\n", blocks));
         }
-        return string.Join("\n\n", preceded) + "\n";
+        return string.Join("\n\n", slides) + "\n";
     }
 
     private static List<string> Shapes(Xml.Node tree)

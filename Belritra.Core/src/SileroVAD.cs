@@ -86,9 +86,9 @@ public sealed class SileroVAD {
         }
 
         // Four Conv1d + ReLU blocks, stride 1 then 2, 2, 1
-        int length_ = 4;
+        int steps = 4;
         foreach (var conv in weights.Encoder)
-            (data, length_) = Apply(conv, data, length_);
+            (data, steps) = Apply(conv, data, steps);
 
         // One LSTM step: gates ordered input, forget, cell, output
         var ih = MatMul(weights.Wih, data, Frame, 1, 128);

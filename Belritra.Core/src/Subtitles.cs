@@ -34,7 +34,7 @@ public static class Subtitles {
             var start = Seconds(lines[arrow].Split("-->")[0]);
             if (start == null) continue;
             string speaker = null;
-            var lines2 = new List<string>();
+            var cueLines = new List<string>();
 
             foreach (var raw in lines.Skip(arrow + 1)) {
                 var l = raw;
@@ -45,11 +45,11 @@ public static class Subtitles {
                 // Entities are decoded after tags are stripped, so "&lt;" survives as a literal
                 // "<".
                 l = Spaces.Replace(Markup.DecodeEntities(l), " ").Trim(' ', '\t');
-                if (l.Length > 0) lines2.Add(l);
+                if (l.Length > 0) cueLines.Add(l);
             }
 
-            if (lines2.Count > 0)
-                cues.Add(new() { Start = start.Value, Speaker = speaker, Lines = lines2 });
+            if (cueLines.Count > 0)
+                cues.Add(new() { Start = start.Value, Speaker = speaker, Lines = cueLines });
         }
 
         NamesInText(cues);

@@ -81,10 +81,10 @@ public static partial class Tables
     {
         // Values are compared after scaling and rounding, so "1,200", "1200" and "1.2k" verify one
         // another. Figures under 10 are never reported, and each raw form is reported once.
-        var okd = new HashSet<double>(Numbers(allowed).Select(n => n.Value));
+        var allowedValues = new HashSet<double>(Numbers(allowed).Select(n => n.Value));
         var bad = new List<string>();
         foreach (var (raw, value) in Numbers(answer))
-            if (value >= 10 && !okd.Contains(value) && !bad.Contains(raw)) bad.Add(raw);
+            if (value >= 10 && !allowedValues.Contains(value) && !bad.Contains(raw)) bad.Add(raw);
         return bad;
     }
 

@@ -155,14 +155,14 @@ public static partial class Tables
         var rows = new List<TableRow>();
         foreach (var line in SplitLines(text))
         {
-            var norm = Item(line);
-            if (norm != null)
+            var item = Item(line);
+            if (item != null)
             {
                 var fields = new List<(string, string)>();
                 // A part with a colon becomes a label and value, split at the first colon. A part
                 // without one is joined back onto the previous value, or dropped when no field
                 // precedes it.
-                foreach (var part in norm.Value.Remainder.Split(" · "))
+                foreach (var part in item.Value.Remainder.Split(" · "))
                 {
                     if (part.Length == 0)
                         continue;
@@ -172,7 +172,7 @@ public static partial class Tables
                     else if (fields.Count > 0)
                         fields[^1] = (fields[^1].Item1, fields[^1].Item2 + " · " + part);
                 }
-                rows.Add(new TableRow(file, norm.Value.Raw, norm.Value.Norm, fields.Select(f => (f.Item1, f.Item2)).ToList(), modifiedDate));
+                rows.Add(new TableRow(file, item.Value.Raw, item.Value.Norm, fields.Select(f => (f.Item1, f.Item2)).ToList(), modifiedDate));
             }
         }
         return rows.Count > 0 ? rows : null;
@@ -201,11 +201,11 @@ public static partial class Tables
         int dash = line.IndexOf(" —", StringComparison.Ordinal);
         if (dash < 0)
             return null;
-        var raw2 = line[..dash].Trim(' ', '\t');
-        var norm = NormalizeKey(raw2);
+        var keyText = line[..dash].Trim(' ', '\t');
+        var norm = NormalizeKey(keyText);
         if (norm.Length == 0)
             return null;
-        return (raw2, norm, line[(dash + 2)..].Trim(' ', '\t'));
+        return (keyText, norm, line[(dash + 2)..].Trim(' ', '\t'));
     }
 
     /// <summary>
