@@ -224,7 +224,7 @@ public sealed class Assistant
         });
     }
 
-    // MARK: – meeting notes
+    // Meeting notes
 
     /// <summary>The model the notes are written with: for the app's own provider a
     /// capable model it offers, for Gemini its flash model when offered, and otherwise
@@ -254,10 +254,10 @@ public sealed class Assistant
         get
         {
             string code = SpeechLanguage.Selected;
-            // When no entry matches, FirstOrDefault returns a default tuple whose Item1 is null.
+            // When no entry matches, FirstOrDefault returns a default tuple whose Title is null.
             string? name = SpeechLanguage.All.FirstOrDefault(l => l.Code == code).Title;
             if (name == null || code == "multi")
-                return "the language the people speak in the transcript";
+                return Prompts.AnyLanguage;
             // The part in parentheses is dropped, so a name like "English (US)" becomes "English".
             int cut = name.IndexOf(" (", StringComparison.Ordinal);
             return cut >= 0 ? name[..cut] : name;
@@ -288,8 +288,7 @@ public sealed class Assistant
         // Keeps the first 30% and the last 70% of the budget; with a 20,000 limit that is 6,000
         // characters from the head and 14,000 from the tail, plus the marker line.
         if (trimmed)
-            text = text[..(limit * 3 / 10)] + "\n…[the middle of the call is left out]…\n"
-                + text[^(limit * 7 / 10)..];
+            text = text[..(limit * 3 / 10)] + Prompts.MiddleLeftOut + text[^(limit * 7 / 10)..];
         // An empty transcript writes nothing and reports nothing.
         if (text.Length == 0) return;
 

@@ -98,13 +98,13 @@ public static class CloudLLM
                 switch (Code)
                 {
                     case 401: return new Problem("Sign in to Belritra again", Problem.ActionKind.SignIn, "P01");
-                    case 402: return Body.Contains("word hints") ? new Problem(ServerMessage ?? "This month’s hours of calls with word hints are used — they renew on the 1st", default(Problem.ActionKind?), "P12") : new Problem("Belritra Pro: this month’s hours are used up — switch AI to your own key in Settings", Problem.ActionKind.Settings, "P02");
+                    case 402: return Body.Contains("word hints") ? new Problem(ServerMessage ?? "This month’s hours of calls with word hints are used — they renew on the 1st", null, "P12") : new Problem("Belritra Pro: this month’s hours are used up — switch AI to your own key in Settings", Problem.ActionKind.Settings, "P02");
                     case 403: return new Problem("This needs Belritra Pro", Problem.ActionKind.SignIn, "P03");
-                    case 503: return new Problem("Belritra Pro answers aren’t available right now — try again soon", default(Problem.ActionKind?), "P04");
+                    case 503: return new Problem("Belritra Pro answers aren’t available right now — try again soon", null, "P04");
                     // "screenshots" is checked first. A 429 whose body lacks "Today" is treated as
                     // per-minute. Both matches are case-sensitive.
-                    case 429: return Body.Contains("screenshots") ? new Problem("This month’s Pro screenshots are used — they renew on the 1st", default(Problem.ActionKind?), "P08") : !Body.Contains("Today") ? new Problem("Too many answers in a minute — wait a few seconds", default(Problem.ActionKind?), "P06") : new Problem("Today’s Pro use goes beyond what Belritra normally needs — please wait, it resets at midnight UTC", default(Problem.ActionKind?), "P05");
-                    case 413: return new Problem("Too much for one Pro answer — use fewer screenshots", default(Problem.ActionKind?), "P07");
+                    case 429: return Body.Contains("screenshots") ? new Problem("This month’s Pro screenshots are used — they renew on the 1st", null, "P08") : !Body.Contains("Today") ? new Problem("Too many answers in a minute — wait a few seconds", null, "P06") : new Problem("Today’s Pro use goes beyond what Belritra normally needs — please wait, it resets at midnight UTC", null, "P05");
+                    case 413: return new Problem("Too much for one Pro answer — use fewer screenshots", null, "P07");
                 }
             // The tried keys were refused for different reasons — name each with what happened to it.
             if (Keys.Select(k => k.Item2).Distinct().Count() > 1)
@@ -122,16 +122,16 @@ public static class CloudLLM
                     return new Problem(who + " " + (many ? "are" : "is") + " out of credit — top up, add another key or switch AI in Settings", Problem.ActionKind.Settings, "M04");
                 case 429:
                     if (Daily) return new Problem(who + ": the free daily limit is used up — add another key or switch AI", Problem.ActionKind.AIKeys, "M05");
-                    if (PerMinute) return new Problem("Too many requests — wait a few seconds", default(Problem.ActionKind?), "M06");
+                    if (PerMinute) return new Problem("Too many requests — wait a few seconds", null, "M06");
                     return new Problem(who + ": limit reached — wait a minute, add another key or switch AI", Problem.ActionKind.AIKeys, "M07");
                 case 404:
                     return new Problem("This model isn’t available anymore — pick another in Settings → Model", Problem.ActionKind.Settings, "M08");
                 case 408:
-                    return new Problem(name + " took too long to answer — try again or press Fast", default(Problem.ActionKind?), "M10");
+                    return new Problem(name + " took too long to answer — try again or press Fast", null, "M10");
                 default:
                     return IsBadRequest ? new Problem(name + " refused this request — it may be too long or have too many screenshots; try again or pick another model", Problem.ActionKind.Settings, "M12") :
-                           IsServerTrouble ? new Problem(name + " is overloaded — try again or press Fast", default(Problem.ActionKind?), "M09") :
-                           new Problem(name + " couldn’t answer — try again", default(Problem.ActionKind?), "M11");
+                           IsServerTrouble ? new Problem(name + " is overloaded — try again or press Fast", null, "M09") :
+                           new Problem(name + " couldn’t answer — try again", null, "M11");
             }
         }
     }
@@ -152,9 +152,9 @@ public static class CloudLLM
         // connection.
         if (NetError.From(error) is { } n)
             return n.Code == NetError.Kind.TimedOut
-                ? new Problem(AIProviders.ShortName(p) + " took too long to answer — try again or press Fast", default(Problem.ActionKind?), "M10")
-                : new Problem("No internet connection — the answer wasn’t generated", default(Problem.ActionKind?), "N04");
-        return new Problem(AIProviders.ShortName(p) + " couldn’t answer — try again", default(Problem.ActionKind?), "M11");
+                ? new Problem(AIProviders.ShortName(p) + " took too long to answer — try again or press Fast", null, "M10")
+                : new Problem("No internet connection — the answer wasn’t generated", null, "N04");
+        return new Problem(AIProviders.ShortName(p) + " couldn’t answer — try again", null, "M11");
     }
 
     static HttpRequestMessage Request(AIProvider p, string path, string key, JsonNode body = null)

@@ -33,7 +33,7 @@ public sealed partial class DeepgramChannel : ISpeechChannel
     /// <summary>
     /// 16000 samples × 2 bytes × 20 s = 640000 bytes.
     /// </summary>
-    private const int MaxBacklogBytes = 16000 * 2 * 20;
+    private const int MaxBacklogBytes = PcmConverter.TargetRate * 2 * 20;
 
     private sealed class Progress
     {
@@ -63,7 +63,7 @@ public sealed partial class DeepgramChannel : ISpeechChannel
     /// <summary>
     /// 16000 × 2 × 300 / 1000 = 9600 bytes.
     /// </summary>
-    private const int PrerollBytes = 16000 * 2 * 300 / 1000; //300 ms
+    private const int PrerollBytes = PcmConverter.TargetRate * 2 * 300 / 1000; //300 ms
     private byte[] preroll = [];
     private bool gateOpen;
     private readonly SileroVAD? vad;
@@ -532,10 +532,10 @@ public sealed partial class DeepgramChannel : ISpeechChannel
         var input = vadInput.ToArray();
         // 512 samples is 32 ms at 16 kHz. A remainder shorter than a window stays in vadInput for
         // the next call.
-        while (input.Length - consumed >= 512)
+        while (input.Length - consumed >= SileroVAD.Frame)
         {
-            float p = vad.Probability(input.AsSpan(consumed, 512));
-            consumed += 512;
+            float p = vad.Probability(input.AsSpan(consumed, SileroVAD.Frame));
+            consumed += SileroVAD.Frame;
             // A 512-sample window must reach 0.5 to open the gate, but 0.35 keeps it open. The
             // lower bar also applies to later windows of the same call once one has passed.
             if (p >= (gateOpen || speech ? 0.35f : 0.5f)) speech = true;

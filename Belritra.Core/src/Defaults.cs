@@ -96,7 +96,7 @@ public static class Defaults
     public static bool GetBool(string key) => GetBoolOrNull(key) ?? false;
 
     public static bool? GetBoolOrNull(string key) =>
-        Get(key) is JsonValue v && v.TryGetValue(out bool b) ? b : (bool?)null;
+        Get(key) is JsonValue v && v.TryGetValue(out bool b) ? b : null;
     /// <summary>
     /// Missing or non-numeric reads as 0.0.
     /// </summary>

@@ -64,7 +64,7 @@ public static partial class Markup
     }
     Text(root);
     var pieces = new List<string>();
-    if (tables.Count > 0) pieces.Add("<!-- One row per item: an answer about an item gets only its own row, so prices come only from the matching row -->");
+    if (tables.Count > 0) pieces.Add(Tables.ItemsNote);
     if (lines.Count > 0) pieces.Add(string.Join("\n", lines));
     if (tables.Count > 0) pieces.Add(string.Join("\n", tables.Select(r => "- " + r.Line)));
     return string.Join("\n\n", pieces) + "\n";

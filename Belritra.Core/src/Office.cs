@@ -247,10 +247,7 @@ public static class Office
             parts.Add(sectionText + TextTable(body));
         }
         // The note at the top appears only when at least one sheet was written as item lines.
-        return (tables
-              ? "<!-- One row per item: an answer about an item gets only its own row, so prices come only from the matching row -->\n\n"
-              : "")
-             + string.Join("\n\n", parts) + "\n";
+        return (tables ? Tables.ItemsNote + "\n\n" : "") + string.Join("\n\n", parts) + "\n";
     }
 
     /// <summary>

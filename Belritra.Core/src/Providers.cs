@@ -122,37 +122,11 @@ public static class BriefTemplates
 	/// The brief body each template shows; "Custom" reads the customer's own text.
 	public static string Text(this BriefTemplate t) => t switch
 	{
-		BriefTemplate.Sales =>
-			"I am a B2B sales rep on a call with a prospect. Help me uncover their needs, current setup, " +
-			"budget, timeline and who decides; answer product, pricing and delivery questions only from " +
-			"the knowledge base and price tables; handle objections (price, timing, a competitor, " +
-			"\"send me some info\") with a short reframe and a question; and move toward a concrete next " +
-			"step with a date — a proposal, a meeting with the decision-makers or a pilot.",
-		BriefTemplate.Saas =>
-			"I am an account executive selling B2B SaaS on a discovery or demo call. Help me qualify the deal — " +
-			"pain, current tools, team size and seats, budget, decision process, timeline, competitors; connect their " +
-			"pain to our features; answer questions on plans and per-seat pricing, security and compliance, integrations " +
-			"and onboarding only from the knowledge base and plan tables; handle objections (price, switching cost, " +
-			"\"we already use X\", \"not now\"); and close on a next step with a date — a trial, a security or technical " +
-			"review, or a proposal.",
-		BriefTemplate.RealEstateIntro =>
-			"I am a real estate agent on a first call with a new buyer. Help me learn their budget, area, " +
-			"size, timeline and financing, and book a viewing or a follow-up call. Never invent properties, " +
-			"prices or any other facts — only use what is in my files; if it isn't there, say I'll check and come back.",
-		BriefTemplate.RealEstate =>
-			"I am a real estate agent helping a buyer choose a property. Suggest only units from my price " +
-			"tables that match what the buyer asked for (budget, bedrooms, size, floor, handover), and answer " +
-			"about them — price and what it includes, size, layout, handover, payment plan, status. Never make " +
-			"anything up: no units, prices, sizes, dates, availability or features that aren't in my price " +
-			"tables and documents. If something isn't there, say I'll check and come back. If a unit is sold or " +
-			"doesn't fit, suggest a similar available one from the list, and move toward booking a viewing.",
-		BriefTemplate.Interview =>
-			"I am a recruiter interviewing a candidate. Answer the candidate's questions about the role, " +
-			"salary band, benefits, remote and office rules, relocation and the hiring process only from " +
-			"the job description and company documents in my files; never invent numbers, benefits or " +
-			"promises — if it isn't there, say I'll check and come back. When the candidate mentions a " +
-			"role, dates or skills, remind me what their CV says and suggest a follow-up question. Don't " +
-			"rate or rank the candidate. Move toward a clear next step with a date.",
+		BriefTemplate.Sales => Prompts.Brief.Sales,
+		BriefTemplate.Saas => Prompts.Brief.Saas,
+		BriefTemplate.RealEstateIntro => Prompts.Brief.RealEstateIntro,
+		BriefTemplate.RealEstate => Prompts.Brief.RealEstate,
+		BriefTemplate.Interview => Prompts.Brief.Interview,
 		_ => Defaults.GetString("briefCustom") ?? "",
 	};
 

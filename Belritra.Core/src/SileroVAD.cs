@@ -54,17 +54,17 @@ public sealed class SileroVAD {
         samples.CopyTo(input.AsSpan(ContextSize));
 
         // Reflection padding at the end, mirrored around the last sample
-        int length = 576;
+        int length = ContextSize + Frame;
         // This fills indices 576..639 from 574 down to 511, so input[576 + i] = input[574 - i].
         // Sample 575 is the mirror point and isn't repeated.
-        for (int i = 0; i < 64; i++) {
+        for (int i = 0; i < ContextSize; i++) {
             input[length] = input[length - 2 - 2 * i];
             length++;
         }
 
         // This is taken after input is built, because input needs the previous frame's tail.
         // ToArray copies it, so the caller's buffer isn't kept.
-        context = samples[^64..].ToArray();
+        context = samples[^ContextSize..].ToArray();
 
         // Four 256-sample frames at hop 128 through the 258 × 256 DFT basis:
         // rows 0-128 are the real parts, rows 129-257 the imaginary ones,
@@ -91,10 +91,10 @@ public sealed class SileroVAD {
             (data, steps) = Apply(conv, data, steps);
 
         // One LSTM step: gates ordered input, forget, cell, output
-        var ih = MatMul(weights.Wih, data, Frame, 1, 128);
+        var ih = MatMul(weights.Wih, data, 512, 1, 128);
         // This needs h from the previous frame, so it must run before the loop below overwrites h.
-        var hh = MatMul(weights.Whh, h, Frame, 1, 128);
-        for (int i = 0; i < Frame; i++)
+        var hh = MatMul(weights.Whh, h, 512, 1, 128);
+        for (int i = 0; i < 512; i++)
             ih[i] += hh[i] + weights.Bias[i];
 
         var logit = weights.DecoderBias;
@@ -176,14 +176,14 @@ public sealed class SileroVAD {
             // ToArray runs the Select at once: each conv takes its weights and then its bias, all
             // before Wih is read.
             Encoder = new (int cin, int cout, int stride)[] {
-                    (129, 128, 1), (128, ContextSize, 2), (ContextSize, ContextSize, 2), (ContextSize, 128, 1)
+                    (129, 128, 1), (128, 64, 2), (64, 64, 2), (64, 128, 1)
                 }
                 .Select(s => new Conv(Next(s.cout * s.cin * 3), Next(s.cout), s.cin, s.cout, s.stride))
                 .ToArray();
             Wih = Next(512 * 128);
             Whh = Next(512 * 128);
-            var biasIh = Next(Frame);
-            var biasHh = Next(Frame);
+            var biasIh = Next(512);
+            var biasHh = Next(512);
             // The two LSTM biases are only ever used as a sum, so they are added once here.
             Bias = biasIh.Zip(biasHh, (a, b) => a + b).ToArray();
             Decoder = Next(128);

@@ -172,7 +172,7 @@ public static partial class Tables
                     else if (fields.Count > 0)
                         fields[^1] = (fields[^1].Item1, fields[^1].Item2 + " · " + part);
                 }
-                rows.Add(new TableRow(file, item.Value.Raw, item.Value.Norm, fields.Select(f => (f.Item1, f.Item2)).ToList(), modifiedDate));
+                rows.Add(new TableRow(file, item.Value.Raw, item.Value.Norm, fields, modifiedDate));
             }
         }
         return rows.Count > 0 ? rows : null;
