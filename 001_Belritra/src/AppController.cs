@@ -97,7 +97,7 @@ sealed class AppController
             if (latest is null) return;
             MainThread.Post(() =>
             {
-                Defaults.Set("updateCheckedAt", (double)DateTimeOffset.UtcNow.ToUnixTimeSeconds());
+                Defaults.Set("updateCheckedAt", DateTimeOffset.UtcNow.ToUnixTimeSeconds());
                 Defaults.Set("updateLatest", latest.Version);
                 Defaults.Set("updateURL", latest.Url);
                 Defaults.Set("updateNotes", latest.Notes);
@@ -185,7 +185,7 @@ sealed class AppController
             try { me = await ProAccount.Refresh(); }
             catch (Exception error)
             {
-                MainThread.Post(() => Show((object)error as Problem
+                MainThread.Post(() => Show(error as Problem
                     ?? new Problem("Couldn’t sign in — try again", Problem.ActionKind.SignIn)));
                 return;
             }
@@ -235,10 +235,10 @@ sealed class AppController
 
         void ApplyLock(Popup popup, int index)
         {
-            var label = popup.ItemAt(index);
-            if (label is null) return;
-            Popup.Unlock(label);
-            if (!pro) Popup.LockForPro(label);
+            var item = popup.ItemAt(index);
+            if (item is null) return;
+            Popup.Unlock(item);
+            if (!pro) Popup.LockForPro(item);
         }
 
         if (!ProAccount.SignedIn) window.SetAccount(null, "Not signed in · Free uses your own keys", null);
@@ -485,10 +485,10 @@ sealed class AppController
     {
         // Auto answers never use the knowledge base.
         bool withKB = !auto && HasKnowledge;
-        string our = withKB ? " · " + KnowledgeBase.DisplayName(activeKB) : "";
+        string kbSuffix = withKB ? " · " + KnowledgeBase.DisplayName(activeKB) : "";
         if (auto) window.AnswerTitle = "Auto · " + CloudLLM.FastModel(assistant.Provider, assistant.Model);
-        else if (fast) window.AnswerTitle = "Fast · " + CloudLLM.FastModel(assistant.Provider, assistant.Model) + our;
-        else window.AnswerTitle = "AI · " + (assistant.Model.Length == 0 ? "general knowledge" : assistant.Model) + our;
+        else if (fast) window.AnswerTitle = "Fast · " + CloudLLM.FastModel(assistant.Provider, assistant.Model) + kbSuffix;
+        else window.AnswerTitle = "AI · " + (assistant.Model.Length == 0 ? "general knowledge" : assistant.Model) + kbSuffix;
         // Before the first word, an answer has nothing to work with — that is what "press Start
         // first" actually means, whether or not you had already pressed Start.
         if (transcript.Lines.Count == 0 && transcript.Partial.Values.All(p => p.Length == 0)
@@ -720,7 +720,7 @@ sealed class AppController
         List<string> paths = [];
         List<string> tooLarge = [];
         // Archives over the size limit, with the reason.
-        List<(string Archive, string Placement)> archives = [];
+        List<(string Archive, string Reason)> archives = [];
         List<string> problems = [];
         HashSet<string> fromArchives = [];
         foreach (string path in picked)
@@ -771,11 +771,11 @@ sealed class AppController
     }
 
     /// <summary>Files that can't be added — offer the Teams plan.</summary>
-    private void OfferTeams(List<string> paths, List<(string Archive, string Placement)> archives)
+    private void OfferTeams(List<string> paths, List<(string Archive, string Reason)> archives)
     {
         var alert = new Alert(
             paths.Count + archives.Count == 1 ? "This file can’t be added" : $"{paths.Count + archives.Count} files can’t be added",
-            string.Join("\n", archives.Select(a => Path.GetFileName(a.Archive) + ": " + a.Placement)
+            string.Join("\n", archives.Select(a => Path.GetFileName(a.Archive) + ": " + a.Reason)
                 .Concat(paths.Select(p => Path.GetFileName(p) + ": " + Converter.Unsupported(p)))) +
             "\n\n" + (archives.Count == 0 ? "More file formats are" : paths.Count == 0 ? "Larger archives are"
                 : "Larger archives and more file formats are") + " on the Teams plan. Contact us to get it.");
@@ -784,7 +784,7 @@ sealed class AppController
         var formats = paths.Select(p => Documents.Ext(p)).Distinct()
             .OrderBy(e => e).Select(e => e.Length == 0 ? "no extension" : "." + e);
         ContactForTeams("to add these files to the knowledge base: " +
-            string.Join(", ", formats.Concat(archives.Count == 0 ? [] : [$"ZIP archives over {Converter.MB(10_000_000)} ({Converter.MB(25_000_000)} unpacked)"])));
+            string.Join(", ", formats.Concat(archives.Count == 0 ? [] : [$"ZIP archives over {Converter.MB(Archive.MaxArchiveBytes)} ({Converter.MB(Archive.MaxUnpackedBytes)} unpacked)"])));
     }
 
     private void OfferTeamsAccountKB()
@@ -1040,15 +1040,15 @@ sealed class AppController
             });
             return;
         }
-        int mi = window.MicPopup.SelectedIndex;
-        int si = window.SourcePopup.SelectedIndex;
-        ErrorLog.Action($"Devices → mic {mi} · source {si}");
+        int micIndex = window.MicPopup.SelectedIndex;
+        int sourceIndex = window.SourcePopup.SelectedIndex;
+        ErrorLog.Action($"Devices → mic {micIndex} · source {sourceIndex}");
         string? oldMic = Defaults.GetString("micUID");
-        Defaults.Set("micUID", mi > 0 && mi - 1 < micDevices.Count ? micDevices[mi - 1].Id : null);
+        Defaults.Set("micUID", micIndex > 0 && micIndex - 1 < micDevices.Count ? micDevices[micIndex - 1].Id : null);
         // Index 0 is All audio; otherwise the app at that position.
         string? oldSource = Defaults.GetString("sourceApp");
-        if (si == 0) Defaults.Remove("sourceApp");
-        else if (si - 1 < audioApps.Count) Defaults.Set("sourceApp", audioApps[si - 1].Exe);
+        if (sourceIndex == 0) Defaults.Remove("sourceApp");
+        else if (sourceIndex - 1 < audioApps.Count) Defaults.Set("sourceApp", audioApps[sourceIndex - 1].Exe);
         if (!Running) return;
         if (Defaults.GetString("sourceApp") != oldSource) { sourceChanged = true; themHeardAt = DateTime.UtcNow; }
         if (Defaults.GetString("micUID") != oldMic) micPicked = true;
@@ -1573,7 +1573,7 @@ sealed class AppController
             ManageDeepgramKeys();
             return;
         }
-        String dgLanguage = SpeechLanguage.Selected;
+        string dgLanguage = SpeechLanguage.Selected;
         SpeechLanguage.AutoNoticePending = false;
         SpeakerNames.CallStarted();
         recentShots = [];
@@ -1599,7 +1599,7 @@ sealed class AppController
         CheckProUsage(refresh: true);
         transcript.Begin();
         window.Render([], new Dictionary<string, string>());
-        String callID = Guid.NewGuid().ToString().ToUpperInvariant();
+        string callID = Guid.NewGuid().ToString().ToUpperInvariant();
         currentCallID = callID;
         _ = StartCall(callID, voice, deepgramKeys, dgLanguage);
     }
@@ -1607,7 +1607,7 @@ sealed class AppController
     /// <summary>Everything that happens after the words, the level meters, the timer and the
     /// knowledge file are shown — connecting the two server channels and opening the audio
     /// devices is not instant.</summary>
-    private async Task StartCall(String callID, VoiceProvider voice, List<APIKey> deepgramKeys, String dgLanguage)
+    private async Task StartCall(string callID, VoiceProvider voice, List<APIKey> deepgramKeys, string dgLanguage)
     {
         bool withMic = mode == CaptureMode.Both;
         var problems = new List<Problem>();
@@ -1723,9 +1723,8 @@ sealed class AppController
             : "Deepgram" + (them.SwitchNote.Length == 0 ? " · key “" + them.ActiveKeyLabel + "”" : " · " + them.SwitchNote);
         if (!withMic) via += " · them only";
         else if (speakersNow) via += " · speakers: echo filter on";
-        string src = system.SourceApp is { } srcExe
+        via += system.SourceApp is { } srcExe
             ? " · " + (audioApps.FirstOrDefault(a => a.Exe == srcExe)?.Name ?? srcExe) : "";
-        via += src;
         if (problems.Count > 0)
         {
             Show(problems[0]);
@@ -1777,7 +1776,7 @@ sealed class AppController
             MainThread.Post(() =>
             {
                 double? share = ProAccount.UsedShare;
-                if (share is not { } used || used < 0.9 || used >= 1) return;
+                if (share is not { } used || used < ProAccount.WarnAt || used >= 1) return;
                 // Not right after an answer started during a call.
                 if (Running && (DateTime.UtcNow - assistant.LastStarted).TotalSeconds < 30) return;
                 usageWarned = true;
@@ -1826,15 +1825,15 @@ sealed class AppController
         silenceTimer?.Stop(); silenceTimer = null;
         mic.Stop();
         mic = new MicCapture();
-        var y = youChannel; var t = themChannel;
+        var you = youChannel; var them = themChannel;
         youChannel = null; themChannel = null;
-        var sys = system;
+        var capture = system;
         system = new SystemAudioCapture();
         _ = Task.Run(async () =>
         {
-            await sys.Stop();
-            if (y != null) await y.Stop();
-            if (t != null) await t.Stop();
+            await capture.Stop();
+            if (you != null) await you.Stop();
+            if (them != null) await them.Stop();
             MainThread.Post(() =>
             {
                 window.SetStatus(Transcript.SaveTranscripts ? "Transcript saved to Documents\\Belritra" : "Stopped");
@@ -2031,7 +2030,7 @@ sealed class AppController
         Task.WhenAny(Task.WhenAll(tasks), Task.Delay(12000))
             .ContinueWith(_ => waiting.Dispatcher.BeginInvoke(waiting.Close));
         waiting.ShowDialog();
-        var results = tasks.Select(j => j.IsCompletedSuccessfully ? j.Result : "…").ToList();
+        var results = tasks.Select(task => task.IsCompletedSuccessfully ? task.Result : "…").ToList();
         Alert.Show("Key check", string.Join("\n", keys.Select((k, i) => $"{k.Label} {k.Masked}: {results[i]}")));
     }
 
@@ -2044,8 +2043,7 @@ sealed class AppController
         foreach (var action in ShortcutActions.All)
         {
             if (ShortcutActions.Current(action) is not { } shortcut) continue;
-            var act = action;
-            if (hotKeys == null || hotKeys.Register(shortcut, () => Fire(act, shortcut.Display)) == null)
+            if (hotKeys == null || hotKeys.Register(shortcut, () => Fire(action, shortcut.Display)) == null)
                 shortcutProblems[action] = "Used by another app";
         }
         window.UpdateShortcuts(TakenShortcuts);
@@ -2126,7 +2124,7 @@ sealed class AppController
             if (!ProAccount.IsPro) Popup.LockForPro(item);
         }
         popup.AddSeparator();
-        var newBrief = popup.Add("New brief…");
+        var newBrief = popup.Add(Briefs.NewItem);
         if (!ProAccount.IsPro) Popup.LockForPro(newBrief);
         if (Briefs.SelectedExtra is { } current)
             popup.Select(Enumerable.Range(0, popup.Count).FirstOrDefault(i =>
@@ -2142,7 +2140,7 @@ sealed class AppController
     private void BriefChanged()
     {
         ErrorLog.Action("Brief changed");
-        if (window.BriefPopup.SelectedTitle == "New brief…")
+        if (window.BriefPopup.SelectedTitle == Briefs.NewItem)
         {
             // Re-select the old entry and open the editor for a new one — deferred so
             // the combo box isn't modified from inside its own selection event handling.
@@ -2160,16 +2158,16 @@ sealed class AppController
     {
         if (!ProAccount.IsPro) return;   // named briefs are part of Pro
         var taken = BriefTemplates.All.Select(BriefTemplates.Raw).ToHashSet();
-        taken.Add("New brief…");
-        var wizard = new TextDialog("Call brief", "New call brief",
+        taken.Add(Briefs.NewItem);
+        var dialog = new TextDialog("Call brief", "New call brief",
             "Who you are, who's on the call and what you want from it — e.g. client name, company, goal. " +
             "Used for every answer (AI and KB). Stays on this PC.", "",
             placeholder: "e.g. Acme renewal or Senior Python interview", buttonLabel: "Save")
         { Validate = (name, text) => name.Length == 0 ? "Give the brief a name first." : text.Trim().Length == 0 ? "Write the brief first." : null };
-        if (wizard.Run() != TextDialog.Outcome.Save) return;
-        string name = wizard.Name;
+        if (dialog.Run() != TextDialog.Outcome.Save) return;
+        string name = dialog.Name;
         while (taken.Contains(name) || Briefs.Extras.Any(e => e.Name == name)) name += " 2";
-        Briefs.Extras = Briefs.Extras.Append(new Briefs.Extra(name, wizard.Text)).ToList();
+        Briefs.Extras = Briefs.Extras.Append(new Briefs.Extra(name, dialog.Text)).ToList();
         Briefs.SelectedID = "extra:" + name;
         ReloadBriefs();
         window.SetStatus("Brief “" + name + "” saved");
@@ -2244,7 +2242,7 @@ sealed class AppController
     private void EditVocabulary()
     {
         string folder = Path.GetFileName(activeKB);
-        var wizard = new TextDialog("Vocabulary", KnowledgeBase.DisplayName(activeKB),
+        var dialog = new TextDialog("Vocabulary", KnowledgeBase.DisplayName(activeKB),
             "One word or phrase per line — names, products, jargon (e.g. MEDDICC, Euribor, Kubernetes). "
             + "To fix a word that keeps coming out wrong, write: real timer -> Belritra",
             Vocabulary.Text(folder), "Free: up to 20 words per call, your words first, then words found in your files. Pro: up to 60.")
@@ -2253,9 +2251,9 @@ sealed class AppController
                 var (terms, fixes) = Vocabulary.Parse(text);
                 return $"{terms.Count} words · {fixes.Count} corrections" + (terms.Count > Vocabulary.Limit ? $" · only the first {Vocabulary.Limit} are used" : "");
             } };
-        if (wizard.Run() != TextDialog.Outcome.Save) return;
-        Vocabulary.Save(wizard.Text, folder);
-        var (terms, fixes) = Vocabulary.Parse(wizard.Text);
+        if (dialog.Run() != TextDialog.Outcome.Save) return;
+        Vocabulary.Save(dialog.Text, folder);
+        var (terms, fixes) = Vocabulary.Parse(dialog.Text);
         transcript.Fixes = fixes;
         string more = terms.Count > Vocabulary.Limit
             ? $" · Free uses the first {Vocabulary.Limit} — Upgrade to Pro for 60" : "";
@@ -2266,7 +2264,7 @@ sealed class AppController
     /// <summary>Used by the brief and project dialogs. Null when cancelled.</summary>
     private static string? EditText(string kicker, string title, string info, string value, string? hint = null)
     {
-        var wizard = new TextDialog(kicker, title, info, value, hint, buttonLabel: "Save");
-        return wizard.Run() != TextDialog.Outcome.Save ? null : wizard.Text;
+        var dialog = new TextDialog(kicker, title, info, value, hint, buttonLabel: "Save");
+        return dialog.Run() != TextDialog.Outcome.Save ? null : dialog.Text;
     }
 }

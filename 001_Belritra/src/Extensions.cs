@@ -6,7 +6,7 @@ namespace Belritra
 {
     /// Switches a control to tabular numerals so every digit shares one
     /// advance width and changing values don't shift the layout.
-    static class TextBlockExtensions
+    static class ControlExtensions
     {
         public static void FontFeatures(this System.Windows.Controls.Control c)
         {

@@ -46,8 +46,7 @@ sealed class WinDocuments : IDocumentPlatform
                 height = transform.ScaledHeight;
             }
             // Orientation is applied before recognition so the boxes match the upright image.
-            var software = decoder.GetSoftwareBitmapAsync(Windows.Graphics.Imaging.BitmapPixelFormat.Bgra8, Windows.Graphics.Imaging.BitmapAlphaMode.Premultiplied, transform, Windows.Graphics.Imaging.ExifOrientationMode.RespectExifOrientation, Windows.Graphics.Imaging.ColorManagementMode.DoNotColorManage).AsTask().GetAwaiter().GetResult();
-            using var pixels = software;
+            using var software = decoder.GetSoftwareBitmapAsync(Windows.Graphics.Imaging.BitmapPixelFormat.Bgra8, Windows.Graphics.Imaging.BitmapAlphaMode.Premultiplied, transform, Windows.Graphics.Imaging.ExifOrientationMode.RespectExifOrientation, Windows.Graphics.Imaging.ColorManagementMode.DoNotColorManage).AsTask().GetAwaiter().GetResult();
             // Boxes are normalised by the bitmap as recognised, which a photo turned by 90 degrees
             // has with width and height swapped.
             width = (uint)software.PixelWidth; height = (uint)software.PixelHeight;
@@ -106,7 +105,7 @@ sealed class WinDocuments : IDocumentPlatform
     {
         try
         {
-            var source = BitmapDecoder2(image);
+            var source = DecodeFirstFrame(image);
             if (source == null) return null;
 
             // Downscaled to the requested long side; never enlarged.
@@ -145,7 +144,7 @@ sealed class WinDocuments : IDocumentPlatform
 
     // WIC identifies the bytes and decodes the first frame. A frame stored at another resolution
     // is re-stamped at 96 dpi, so its pixel size is what the later scaling works with.
-    static BitmapSource? BitmapDecoder2(byte[] image)
+    static BitmapSource? DecodeFirstFrame(byte[] image)
     {
         // OnLoad reads every pixel now, so the frame does not depend on the stream afterwards.
         var frame = System.Windows.Media.Imaging.BitmapDecoder.Create(new MemoryStream(image), System.Windows.Media.Imaging.BitmapCreateOptions.PreservePixelFormat, System.Windows.Media.Imaging.BitmapCacheOption.OnLoad).Frames.FirstOrDefault();
